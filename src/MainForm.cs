@@ -7,7 +7,7 @@ namespace Jalvelin.Editor;
 
 internal sealed partial class MainForm : Form
 {
-    private void ApplyTheme(EditorTheme theme, bool save)
+    private void ApplyTheme(EditorTheme theme, bool persist)
     {
         if (theme is null) return;
         currentTheme = theme;
@@ -62,7 +62,7 @@ internal sealed partial class MainForm : Form
         pakFileList.Invalidate();
         categoryPakFileList.Invalidate();
         sourceTabs.Invalidate();
-        if (save) SavePersonalSettings();
+        if (persist) SavePersonalSettings();
     }
 
     private static void ApplyThemeToControl(Control control, EditorTheme theme)

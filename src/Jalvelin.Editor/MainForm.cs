@@ -12,7 +12,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using Jalvelin.Graphics;
 using Jalvelin.Pak;
 
 namespace Jalvelin.Editor;
@@ -20,7 +19,6 @@ namespace Jalvelin.Editor;
 internal sealed partial class MainForm : Form
 {
     private const int WmSetRedraw = 0x000B;
-    private static readonly string WindowCaption = "魔灵传说本地管理器 " + ResolveBuildDate();
     private readonly ToolStrip toolbar = new();
     private readonly ToolStrip leftToolbar = new();
     private ToolStripDropDownButton personalSettingsButton = null!;
@@ -98,18 +96,18 @@ internal sealed partial class MainForm : Form
     private bool changingPakSelection;
     private bool changingCategorySelection;
     private ToolStripDropDownButton themeButton = null!;
-    private readonly CheckBox settingDragOpen = new();
-    private readonly CheckBox settingAutoClassify = new();
-    private readonly CheckBox settingOccupiedPrompt = new();
-    private readonly CheckBox settingReadOnlyPrompt = new();
-    private readonly CheckBox settingAutoGraphics = new();
-    private readonly CheckBox settingArrowKeys = new();
-    private readonly CheckBox settingLegacySelection = new();
-    private readonly CheckBox settingLegacyEdit = new();
-    private readonly NumericUpDown settingHistoryCount = new();
-    private readonly NumericUpDown settingExportDigits = new();
-    private readonly ComboBox settingWzlFormat = new();
-    private readonly ComboBox settingWilFormat = new();
+    private CheckBox settingDragOpen = new();
+    private CheckBox settingAutoClassify = new();
+    private CheckBox settingOccupiedPrompt = new();
+    private CheckBox settingReadOnlyPrompt = new();
+    private CheckBox settingAutoGraphics = new();
+    private CheckBox settingArrowKeys = new();
+    private CheckBox settingLegacySelection = new();
+    private CheckBox settingLegacyEdit = new();
+    private NumericUpDown settingHistoryCount = new();
+    private NumericUpDown settingExportDigits = new();
+    private ComboBox settingWzlFormat = new();
+    private ComboBox settingWilFormat = new();
     private bool loadingSettings;
     private string batchExportCompletionMessage = null!;
     private bool rebuildingCategoryAccordion;
@@ -318,6 +316,7 @@ internal sealed partial class MainForm : Form
         AddButton("资源优化", IconKind.ResourceOptimize, (_, _) => OptimizeResources());
         AddButton("批量优化补丁", IconKind.PatchOptimize, (_, _) => OptimizePatchFiles());
         AddButton("关闭文件", IconKind.CloseFile, (_, _) => ClosePak());
+        AddMoreButton();
         AddThemeButton();
         ArrangeLeftToolbarButtons();
         ApplyTheme(currentTheme, persist: false);

@@ -420,17 +420,17 @@ namespace Jalvelin.Pak
 
         private sealed class HgeDataSource : IDisposable
         {
-            private SafeFileHandle? handle;
+            private FileStream? handle;
             internal long Length { get; private set; }
-            internal HgeDataSource(string path) { handle = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, FileOptions.RandomAccess); Length = RandomAccess.GetLength(handle); }
+            internal HgeDataSource(string path) { handle = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 1 << 20, FileOptions.RandomAccess); Length = handle.Length; }
             internal byte[] Read(long offset, int count)
             {
                 if (offset < 0 || count < 0 || offset + count > Length) throw new EndOfStreamException();
-                byte[] buffer = new byte[count]; int total = 0; SafeFileHandle? h = handle; if (h == null || h.IsClosed) throw new ObjectDisposedException("HGE PDB source");
-                while (total < count) { int read = RandomAccess.Read(h, buffer.AsSpan(total, count - total), offset + total); if (read <= 0) throw new EndOfStreamException(); total += read; }
+                byte[] buffer = new byte[count]; int total = 0; FileStream? h = handle; if (h == null || !h.CanRead) throw new ObjectDisposedException("HGE PDB source");
+                lock (h) { h.Position = offset; while (total < count) { int read = h.Read(buffer, total, count - total); if (read <= 0) throw new EndOfStreamException(); total += read; } }
                 return buffer;
             }
-            public void Dispose() { SafeFileHandle? old = handle; handle = null; if (old != null) old.Dispose(); }
+            public void Dispose() { FileStream? old = handle; handle = null; if (old != null) old.Dispose(); }
         }
     }
 }

@@ -306,7 +306,7 @@ internal sealed partial class MainForm : Form
         {
             var indices = new List<int>(selectedIndices);
             indices.Sort();
-            if (dialog.Mode == ImportMode.Overwrite)
+            if (dialog.Mode == DeleteMode.Remove)
             {
                 for (int i = indices.Count - 1; i >= 0; i--)
                 {
@@ -317,7 +317,7 @@ internal sealed partial class MainForm : Form
             else foreach (int index in indices) { pak.Images[index].Dispose(); pak.Images[index] = new Jalvelin.Pak.PakImage(); done++; ReportOperation(done, total, $"正在置空编号 {index}"); }
             start = indices[0];
         }
-        if (dialog.Mode == ImportMode.Overwrite)
+        if (dialog.Mode == DeleteMode.Remove)
         {
             if (!multi)
                 for (int index = end; index >= start; index--) { pak.Images[index].Dispose(); pak.Images.RemoveAt(index); done++; ReportOperation(done, total, $"正在删除编号 {index}"); }

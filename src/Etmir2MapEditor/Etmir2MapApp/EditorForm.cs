@@ -15,7 +15,7 @@ namespace Jalvelin.Editor
         /// <summary>
         /// 追加到末尾
         /// </summary>
-        Append,
+        AppendToEnd,
         /// <summary>
         /// 按编号插入
         /// </summary>

@@ -525,7 +525,7 @@ internal sealed partial class MainForm : Form
                 else
                 {
                     RemoveBlackPixels(image.Bitmap);
-                    if (dialog.Mode == ResourceOptimizeMode.Crop)
+                    if (dialog.Mode == ResourceOptimizeMode.RemoveBlackBorder)
                     {
                         Rectangle bounds = FindVisibleBounds(image.Bitmap);
                         if (!bounds.IsEmpty && bounds != new Rectangle(Point.Empty, image.Bitmap.Size))

@@ -485,7 +485,7 @@ internal sealed class BatchPatchOptimizeDialog : FileQueueDialog
                     $"批量优化已结束，其中 {failed} 个文件失败（鼠标停留在失败项可查看原因）。是否打开优化目录查看？";
                 if (MessageBox.Show(this, message, "批量优化补丁",
                         MessageBoxButtons.YesNo, failed == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning) == DialogResult.Yes)
-                    System.Diagnostics.Process.Start("explorer.exe", new[] { output.Text });
+                    System.Diagnostics.Process.Start("explorer.exe", "\"" + output.Text + "\"");
             }
         }
         catch (Exception ex)
