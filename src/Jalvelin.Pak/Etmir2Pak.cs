@@ -1,49 +1,85 @@
 namespace Jalvelin.Pak;
 
-public sealed class Etmir2Pak : IDisposable
+/// <summary>所有资源格式打开后共用的文档：图片列表、密码、变体与位深。</summary>
+public sealed partial class Etmir2Pak : IDisposable
 {
+    private const string FixedPassword = "JalveLin";
+    private readonly List<IDisposable> ownedResources = new List<IDisposable>();
+
     public List<PakImage> Images { get; } = new List<PakImage>();
-    public string Password { get; set; } = string.Empty;
-    public string Variant { get; private set; } = "JalveLin";
+    public string Password { get; set; } = FixedPassword;
+    public string Variant { get; internal set; } = "JalveLin";
     public bool IsShandaNewWzl { get; private set; }
     public bool IsShandaTrueColorWzl { get; private set; }
+    internal int BitDepth { get; private set; } = 16;
+    internal string? SourcePath { get; private set; }
     internal byte[]? SecondaryGomHeaderTemplate { get; private set; }
     internal byte[]? SecondaryGomVariant { get; private set; }
-    internal static readonly byte[] MirPalette = new byte[1024];
 
-    public static Etmir2Pak Create(string password, int bitDepth) { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateGeePak3(int bitDepth) { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateLzLeg30() { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateLegKsf() { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateVvgame(string password, int bitDepth) { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateShandaNewWzl() { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateShandaTrueColorWzl() { throw new NotImplementedException(); }
-    public static Etmir2Pak CreateHgePdb(string password) { throw new NotImplementedException(); }
+    public static Etmir2Pak Create(string password, int bitDepth) { return Create("JalveLin", password, bitDepth); }
+    public static Etmir2Pak CreateGeePak3(int bitDepth) { return Create("GEE/V8/翎风", FixedPassword, bitDepth); }
+    public static Etmir2Pak CreateLzLeg30() { return Create("LZ/LEG3.0", FixedPassword, 16); }
+    public static Etmir2Pak CreateLegKsf() { return Create("KSF/361/APPLE", FixedPassword, 16); }
+    public static Etmir2Pak CreateVvgame(string password, int bitDepth) { return Create("VVGAME", password, bitDepth); }
+    public static Etmir2Pak CreateShandaNewWzl() { var pak = Create("WZL", string.Empty, 16); pak.IsShandaNewWzl = true; return pak; }
+    public static Etmir2Pak CreateShandaTrueColorWzl() { var pak = Create("WZL", string.Empty, 32); pak.IsShandaTrueColorWzl = true; return pak; }
+    public static Etmir2Pak CreateHgePdb(string password) { return Create("HGE PDB", password, 16); }
+
+    private static Etmir2Pak Create(string variant, string password, int bitDepth)
+    {
+        var pak = new Etmir2Pak { Variant = variant, Password = password ?? string.Empty };
+        pak.SetBitDepth(bitDepth);
+        return pak;
+    }
+
+    internal void SetBitDepth(int bitDepth)
+    {
+        if (bitDepth != 8 && bitDepth != 16 && bitDepth != 24 && bitDepth != 32)
+            throw new ArgumentOutOfRangeException(nameof(bitDepth), "位深只能是 8、16、24 或 32。");
+        BitDepth = bitDepth;
+    }
+
+    internal void ConfigureLegKsf(string path) { Variant = "KSF/361/APPLE"; BitDepth = 16; SourcePath = path; }
+    internal void ConfigureHgePdb(string path) { Variant = "HGE PDB"; SourcePath = path; }
+    internal void ConfigureSecondaryGom(string path, string password, byte[] header, byte[]? variant)
+    {
+        Variant = "GOM"; Password = password; SecondaryGomHeaderTemplate = header; SecondaryGomVariant = variant; SourcePath = path;
+    }
+    internal void ConfigureStandardWzl(string path) { ConfigureWzl(path, false, false); }
+    internal void ConfigureShandaNewWzl(string path) { ConfigureWzl(path, true, false); }
+    internal void ConfigureShandaTrueColorWzl(string path) { ConfigureWzl(path, false, true); }
+    private void ConfigureWzl(string path, bool shandaNew, bool trueColor)
+    {
+        Variant = "WZL"; IsShandaNewWzl = shandaNew; IsShandaTrueColorWzl = trueColor; SourcePath = path;
+        if (trueColor) BitDepth = 32;
+    }
+    internal void SetSavedSourcePath(string path) { SourcePath = path; }
+
+    internal void AddOwnedResource(IDisposable resource)
+    {
+        if (resource == null) throw new ArgumentNullException(nameof(resource));
+        lock (ownedResources) ownedResources.Add(resource);
+    }
+
+    /// <summary>关闭占用的源文件而不加载图片；之后由保存方重新挂接新文件。</summary>
+    internal void ReleaseOwnedResourcesWithoutMaterializing()
+    {
+        IDisposable[] resources;
+        lock (ownedResources) { resources = ownedResources.ToArray(); ownedResources.Clear(); }
+        foreach (IDisposable resource in resources) resource.Dispose();
+    }
+
+    public void Dispose()
+    {
+        foreach (PakImage image in Images) image.Dispose();
+        ReleaseOwnedResourcesWithoutMaterializing();
+    }
+
     public static Etmir2Pak Open(string path, string password) { throw new NotImplementedException(); }
     public static bool ValidatePassword(string path, string password) { throw new NotImplementedException(); }
     public static string SuggestedPassword(string path) { throw new NotImplementedException(); }
     public static void ChangePassword(string path, string oldPassword, string newPassword) { throw new NotImplementedException(); }
     public void Save(string path) { throw new NotImplementedException(); }
-    public void Dispose() { }
-
-    internal void AddOwnedResource(IDisposable resource) { throw new NotImplementedException(); }
-    internal void ReleaseOwnedResourcesWithoutMaterializing() { throw new NotImplementedException(); }
-    internal void ConfigureLegKsf(string path) { throw new NotImplementedException(); }
-    internal void ConfigureHgePdb(string path) { throw new NotImplementedException(); }
-    internal void ConfigureSecondaryGom(string path, string password, byte[] header, byte[]? variant) { throw new NotImplementedException(); }
-    internal void SetSavedSourcePath(string path) { throw new NotImplementedException(); }
-    internal static int PixelDepthFromType(int type, int fallback) { throw new NotImplementedException(); }
-    internal static Bitmap DecodePixels(byte[] data, byte unpacked, int width, int height, int storageWidth, int storageHeight, int depth, bool transparent, bool rgb24) { throw new NotImplementedException(); }
-    internal static byte[] EncodeBitmap(Bitmap bitmap, int depth, bool opaque, out short width, out short height, out bool transparent) { throw new NotImplementedException(); }
-    internal static byte[] CompressZlib(byte[] data) { throw new NotImplementedException(); }
-    internal static string CreateTemporarySibling(string path, string extension) { throw new NotImplementedException(); }
-    internal static void CommitReplacement(string temporaryPath, string path) { throw new NotImplementedException(); }
-    internal static void CommitReplacementPair(string temporaryPath, string path, string temporaryPairPath, string pairPath) { throw new NotImplementedException(); }
-    internal static void DeleteTemporary(string path) { throw new NotImplementedException(); }
-    internal void SetBitDepth(int bitDepth) { throw new NotImplementedException(); }
-    internal void ConfigureStandardWzl(string path) { throw new NotImplementedException(); }
-    internal void ConfigureShandaNewWzl(string path) { throw new NotImplementedException(); }
-    internal void ConfigureShandaTrueColorWzl(string path) { throw new NotImplementedException(); }
     internal List<int> MaterializeImagesForFormatConversion() { throw new NotImplementedException(); }
     internal long EstimateUncompressedSaveSize() { throw new NotImplementedException(); }
     internal void SaveOptimizedGom(string destination, Func<PakImage, bool> optimize, Action<int> report, Func<bool>? cancel) { throw new NotImplementedException(); }
