@@ -5,5 +5,5 @@ internal sealed class PasswordRecord
     public string FilePath { get; set; } = string.Empty;
     public string Password { get; set; } = string.Empty;
     public string? Error { get; set; }
-    public PasswordRecord Clone() { throw new NotImplementedException(); }
+    public PasswordRecord Clone() => (PasswordRecord)MemberwiseClone();
 }
