@@ -74,13 +74,4 @@ public sealed partial class Etmir2Pak : IDisposable
         foreach (PakImage image in Images) image.Dispose();
         ReleaseOwnedResourcesWithoutMaterializing();
     }
-
-    public static Etmir2Pak Open(string path, string password) { throw new NotImplementedException(); }
-    public static bool ValidatePassword(string path, string password) { throw new NotImplementedException(); }
-    public static string SuggestedPassword(string path) { throw new NotImplementedException(); }
-    public static void ChangePassword(string path, string oldPassword, string newPassword) { throw new NotImplementedException(); }
-    public void Save(string path) { throw new NotImplementedException(); }
-    internal List<int> MaterializeImagesForFormatConversion() { throw new NotImplementedException(); }
-    internal long EstimateUncompressedSaveSize() { throw new NotImplementedException(); }
-    internal void SaveOptimizedGom(string destination, Func<PakImage, bool> optimize, Action<int> report, Func<bool>? cancel) { throw new NotImplementedException(); }
 }
