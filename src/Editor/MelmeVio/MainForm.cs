@@ -179,7 +179,7 @@ internal sealed partial class MainForm : Form
                         && (targetIndex < Math.Min(dialog.StartIndex, dialog.EndIndex) || targetIndex > Math.Max(dialog.StartIndex, dialog.EndIndex)))
                         continue;
                     short itemX = 0, itemY = 0;
-                    if (dialog.Content == BatchContent.Images)
+                    if (dialog.Content == BatchContent.ImagesAndCoordinates)
                     {
                         if (dialog.CoordinateMode == CoordinateSource.SameCoordinates) { itemX = sameX; itemY = sameY; }
                         else ReadSidecarCoordinates(file, out itemX, out itemY);
