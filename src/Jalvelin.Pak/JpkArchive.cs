@@ -1,12 +1,17 @@
 namespace Jalvelin.Pak;
 
+/// <summary>996/XUW JPK：24 位，带密码；布局见 PasswordArchive。</summary>
 public static class JpkArchive
 {
+    /// <summary>打开 JPK 时先试的密码（也是各对话框的默认值）。</summary>
     public const string SuggestedPassword = "JalveLin";
-    public const string NewArchivePassword = "JalveLin";
-    public static Etmir2Pak Create(string password) { throw new NotImplementedException(); }
-    public static Etmir2Pak Open(string path, string password) { throw new NotImplementedException(); }
-    public static void Save(Etmir2Pak pak, string path, string password) { throw new NotImplementedException(); }
-    public static bool ValidatePassword(string path, string password) { throw new NotImplementedException(); }
-    public static void ChangePassword(string path, string oldPassword, string newPassword) { throw new NotImplementedException(); }
+    /// <summary>新建存档在密码框为空或仍是 SuggestedPassword 时使用的密码，避免新文件沿用人人先试的默认密码。</summary>
+    public const string NewArchivePassword = "JalveLin996";
+    private static readonly PasswordArchive Layout = new PasswordArchive("JPK", "JPK", "JPK-XUW1", 24);
+
+    public static Etmir2Pak Create(string password) { return Layout.Create(password ?? NewArchivePassword); }
+    public static Etmir2Pak Open(string path, string password) { return Layout.Open(path, password); }
+    public static void Save(Etmir2Pak pak, string path, string password) { Layout.Save(pak, path, password ?? pak.Password); }
+    public static bool ValidatePassword(string path, string password) { return Layout.ValidatePassword(path, password); }
+    public static void ChangePassword(string path, string oldPassword, string newPassword) { Layout.ChangePassword(path, oldPassword, newPassword); }
 }
