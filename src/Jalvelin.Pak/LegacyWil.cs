@@ -14,32 +14,17 @@ public static class LegacyWil
     public static Etmir2Pak Open(string path)
     {
         path = Path.GetFullPath(path);
-        uint[] offsets = ResourceFiles.ReadIndex(path, ".wix", "WIL");
-        var pak = new Etmir2Pak { Variant = "WIL", Password = string.Empty };
-        var source = new ArchiveFileSource(path);
-        pak.AddOwnedResource(source);
-        try
+        return ResourceFiles.OpenPair(path, ".wix", "WIL", HeaderSize, (pak, source, header, offsets) =>
         {
-            if (source.Length < HeaderSize) throw new InvalidDataException("WIL 文件头不完整。 ");
-            byte[] header = source.Read(0, HeaderSize);
             int colors = BitConverter.ToInt32(header, 48), paletteSize = BitConverter.ToInt32(header, 52);
             int depth = colors == 256 ? 8 : colors == 1 << 16 ? 16 : colors == 1 << 24 ? 24 : colors == int.MaxValue ? 32 : 0;
             if (depth == 0 || paletteSize != PaletteSize && (paletteSize != 0 || depth == 8) || source.Length < HeaderSize + paletteSize)
                 throw new InvalidDataException("不支持的 WIL 文件头（颜色数 " + colors + "，调色板 " + paletteSize + " 字节）。 ");
-            if (BitConverter.ToInt32(header, 44) != offsets.Length) throw new InvalidDataException("WIL 与 WIX 的图片数量不一致。 ");
             byte[]? palette = paletteSize == 0 ? null : source.Read(HeaderSize, paletteSize);
             if (palette != null && palette.SequenceEqual(Etmir2Pak.MirPalette)) palette = null;
             pak.SetBitDepth(depth);
-            for (int i = 0; i < offsets.Length; i++)
-            {
-                var image = new PakImage();
-                pak.Images.Add(image);
-                if (offsets[i] != 0) Attach(image, source, offsets[i], HeaderSize + paletteSize, depth, palette, i);
-            }
-            pak.SetSavedSourcePath(path);
-            return pak;
-        }
-        catch { pak.Dispose(); throw; }
+            ResourceFiles.AttachAll(pak, source, offsets, (image, file, offset, i) => Attach(image, file, offset, HeaderSize + paletteSize, depth, palette, i));
+        });
     }
 
     public static void Save(Etmir2Pak pak, string path)
@@ -51,7 +36,7 @@ public static class LegacyWil
         byte type = ResourceFiles.RecordType(depth);
         bool sameFormat = pak.Variant == "WIL";
         var offsets = new uint[count];
-        ResourceFiles.Replace(pak, path, indexPath, (output, tempIndex) =>
+        ResourceFiles.Replace(pak, path, indexPath, offsets, (output, tempIndex) =>
         {
             using (var writer = new BinaryWriter(output, System.Text.Encoding.ASCII, true))
             {
@@ -73,12 +58,7 @@ public static class LegacyWil
                 }
             }
             ResourceFiles.WriteIndex(tempIndex, IndexTitle, offsets);
-        }, Open, source =>
-        {
-            for (int i = 0; i < count; i++)
-                if (offsets[i] == 0) pak.Images[i].MarkSaved(0, 0);
-                else Attach(pak.Images[i], source, offsets[i], HeaderSize + PaletteSize, depth, null, i);
-        });
+        }, Open, (image, source, offset, i) => Attach(image, source, offset, HeaderSize + PaletteSize, depth, null, i));
         pak.Variant = "WIL";
     }
 

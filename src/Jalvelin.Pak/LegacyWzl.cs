@@ -16,22 +16,10 @@ public static class LegacyWzl
     public static Etmir2Pak Open(string path)
     {
         path = Path.GetFullPath(path);
-        uint[] offsets = ResourceFiles.ReadIndex(path, ".wzx", "WZL");
-        var pak = new Etmir2Pak { Variant = "WZL", Password = string.Empty };
-        var source = new ArchiveFileSource(path);
-        pak.AddOwnedResource(source);
-        try
+        return ResourceFiles.OpenPair(path, ".wzx", "WZL", HeaderSize, (pak, source, header, offsets) =>
         {
-            if (source.Length < HeaderSize) throw new InvalidDataException("WZL 文件头不完整。 ");
-            byte[] header = source.Read(0, HeaderSize);
-            if (BitConverter.ToInt32(header, 44) != offsets.Length) throw new InvalidDataException("WZL 与 WZX 的图片数量不一致。 ");
             var types = new HashSet<byte>();
-            for (int i = 0; i < offsets.Length; i++)
-            {
-                var image = new PakImage();
-                pak.Images.Add(image);
-                if (offsets[i] != 0) types.Add(Attach(image, source, offsets[i], i));
-            }
+            ResourceFiles.AttachAll(pak, source, offsets, (image, file, offset, i) => types.Add(Attach(image, file, offset, i)));
             int marker = BitConverter.ToInt32(header, 48);
             if (marker is 3 or 4 or 5 or 7) types.Add((byte)marker);
             else marker = types.Count == 1 && types.Contains(3) ? 3 : 5;
@@ -44,9 +32,7 @@ public static class LegacyWzl
                 pak.ConfigureStandardWzl(path);
                 pak.SetBitDepth(marker == 3 ? 8 : 16);
             }
-            return pak;
-        }
-        catch { pak.Dispose(); throw; }
+        });
     }
 
     public static void Save(Etmir2Pak pak, string path)
@@ -58,7 +44,7 @@ public static class LegacyWzl
         bool standard = type is 3 or 5;
         int depth = Etmir2Pak.PixelDepthFromType(type, 16), count = pak.Images.Count;
         var offsets = new uint[count];
-        ResourceFiles.Replace(pak, path, indexPath, (output, tempIndex) =>
+        ResourceFiles.Replace(pak, path, indexPath, offsets, (output, tempIndex) =>
         {
             using (var writer = new BinaryWriter(output, System.Text.Encoding.ASCII, true))
             {
@@ -85,12 +71,7 @@ public static class LegacyWzl
                 }
             }
             ResourceFiles.WriteIndex(tempIndex, Title, offsets);
-        }, Open, source =>
-        {
-            for (int i = 0; i < count; i++)
-                if (offsets[i] == 0) pak.Images[i].MarkSaved(0, 0);
-                else Attach(pak.Images[i], source, offsets[i], i);
-        });
+        }, Open, (image, source, offset, i) => Attach(image, source, offset, i));
         if (type == 4) pak.ConfigureShandaNewWzl(path);
         else if (type == 7) pak.ConfigureShandaTrueColorWzl(path);
         else pak.ConfigureStandardWzl(path);

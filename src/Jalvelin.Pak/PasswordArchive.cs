@@ -60,14 +60,9 @@ internal sealed class PasswordArchive
         {
             byte[] key = ReadKey(source, password, out int count);
             if (count < 0 || HeaderSize + 4L * count > source.Length) throw new InvalidDataException(name + " 索引已损坏。 ");
-            byte[] table = source.Read(HeaderSize, count * 4);
-            for (int i = 0; i < count; i++)
-            {
-                var image = new PakImage();
-                pak.Images.Add(image);
-                uint offset = BitConverter.ToUInt32(table, i * 4);
-                if (offset != 0) Attach(image, source, key, i, offset);
-            }
+            var offsets = new uint[count];
+            Buffer.BlockCopy(source.Read(HeaderSize, count * 4), 0, offsets, 0, count * 4);
+            ResourceFiles.AttachAll(pak, source, offsets, (image, file, offset, i) => Attach(image, file, key, i, offset));
             pak.SetSavedSourcePath(path);
             return pak;
         }
@@ -84,7 +79,7 @@ internal sealed class PasswordArchive
         byte[] key = DeriveKey(salt, password);
         int count = pak.Images.Count;
         var offsets = new uint[count];
-        ResourceFiles.Replace(pak, path, null, (output, _) =>
+        ResourceFiles.Replace(pak, path, null, offsets, (output, _) =>
         {
             output.Position = HeaderSize + 4L * count;
             for (int i = 0; i < count; i++)
@@ -102,12 +97,7 @@ internal sealed class PasswordArchive
             Buffer.BlockCopy(offsets, 0, header, HeaderSize, 4 * count);
             output.Position = 0;
             output.Write(header, 0, header.Length);
-        }, temp => Open(temp, password), source =>
-        {
-            for (int i = 0; i < count; i++)
-                if (offsets[i] == 0) pak.Images[i].MarkSaved(0, 0);
-                else Attach(pak.Images[i], source, key, i, offsets[i]);
-        });
+        }, temp => Open(temp, password), (image, source, offset, i) => Attach(image, source, key, i, offset));
         pak.Variant = variant;
         pak.Password = password;
         pak.SetBitDepth(depth);

@@ -47,6 +47,37 @@ internal static class ResourceFiles
         return offsets;
     }
 
+    /// <summary>打开 WIL/WZL 这类配对文件：读索引与文件头（图片数在 44 处，须与索引一致），其余交给 read；失败时释放文件。</summary>
+    internal static Etmir2Pak OpenPair(string path, string indexExtension, string name, int headerSize, Action<Etmir2Pak, ArchiveFileSource, byte[], uint[]> read)
+    {
+        uint[] offsets = ReadIndex(path, indexExtension, name);
+        var pak = new Etmir2Pak { Variant = name, Password = string.Empty };
+        var source = new ArchiveFileSource(path);
+        pak.AddOwnedResource(source);
+        try
+        {
+            if (source.Length < headerSize) throw new InvalidDataException(name + " 文件头不完整。 ");
+            byte[] header = source.Read(0, headerSize);
+            if (BitConverter.ToInt32(header, 44) != offsets.Length)
+                throw new InvalidDataException(name + " 与 " + indexExtension.Substring(1).ToUpperInvariant() + " 的图片数量不一致。 ");
+            read(pak, source, header, offsets);
+            pak.SetSavedSourcePath(path);
+            return pak;
+        }
+        catch { pak.Dispose(); throw; }
+    }
+
+    /// <summary>按偏移表给每张图挂上记录（打开时先补齐图片；偏移 0 = 空图）。打开与保存后重新挂接共用。</summary>
+    internal static void AttachAll(Etmir2Pak pak, ArchiveFileSource source, uint[] offsets, Action<PakImage, ArchiveFileSource, long, int> attach)
+    {
+        for (int i = 0; i < offsets.Length; i++)
+        {
+            if (i == pak.Images.Count) pak.Images.Add(new PakImage());
+            if (offsets[i] == 0) pak.Images[i].MarkSaved(0, 0);
+            else attach(pak.Images[i], source, offsets[i], i);
+        }
+    }
+
     internal static void WriteIndex(string path, string title, uint[] offsets)
     {
         using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
@@ -76,9 +107,9 @@ internal static class ResourceFiles
 
     /// <summary>
     /// 写到同目录的临时文件（配对格式连同临时索引），重新打开校验后替换目标，再把文档改挂到新文件上；
-    /// 目标可以就是正在打开的文件。attach 对每张图重新设置懒加载与原样写回。
+    /// 目标可以就是正在打开的文件。write 填好 offsets，attach 按它给每张图重新设置懒加载与原样写回。
     /// </summary>
-    internal static void Replace(Etmir2Pak pak, string path, string? indexPath, Action<FileStream, string> write, Func<string, Etmir2Pak> reopen, Action<ArchiveFileSource> attach)
+    internal static void Replace(Etmir2Pak pak, string path, string? indexPath, uint[] offsets, Action<FileStream, string> write, Func<string, Etmir2Pak> reopen, Action<PakImage, ArchiveFileSource, long, int> attach)
     {
         string temp = Etmir2Pak.CreateTemporarySibling(path, Path.GetExtension(path));
         string tempIndex = indexPath == null ? string.Empty : Path.ChangeExtension(temp, Path.GetExtension(indexPath));
@@ -103,7 +134,7 @@ internal static class ResourceFiles
         pak.ReleaseOwnedResourcesWithoutMaterializing();
         var source = new ArchiveFileSource(path);
         pak.AddOwnedResource(source);
-        attach(source);
+        AttachAll(pak, source, offsets, attach);
         pak.SetSavedSourcePath(path);
     }
 }
