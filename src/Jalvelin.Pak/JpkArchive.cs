@@ -5,8 +5,7 @@ public static class JpkArchive
 {
     /// <summary>打开 JPK 时先试的密码（也是各对话框的默认值）。</summary>
     public const string SuggestedPassword = "JalveLin";
-    /// <summary>新建存档在密码框为空或仍是 SuggestedPassword 时使用的密码，避免新文件沿用人人先试的默认密码。</summary>
-    public const string NewArchivePassword = "JalveLin996";
+    public const string NewArchivePassword = "JalveLin";
     private static readonly PasswordArchive Layout = new PasswordArchive("JPK", "JPK", "JPK-XUW1", 24);
 
     public static Etmir2Pak Create(string password) { return Layout.Create(password ?? NewArchivePassword); }
