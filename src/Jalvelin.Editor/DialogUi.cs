@@ -53,6 +53,8 @@ internal static class DialogUi
     {
         // 先放宽范围再赋值：坐标可以为负，图片编号可以很大；调用方随后可自行收窄。
         NumericUpDown number = new() { Left = left, Top = top, Width = width, Minimum = short.MinValue, Maximum = int.MaxValue };
+        // Mono 下从未离开初值 0 的数字框会丢掉第一次键入的内容，所以先让显示的文字变一次。
+        if (value == 0) number.Value = 1;
         number.Value = value;
         parent.Controls.Add(number);
         return number;
