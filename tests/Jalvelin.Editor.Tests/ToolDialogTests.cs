@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Drawing.Imaging;
+using System.Windows.Forms;
 using Jalvelin.Pak;
 
 namespace Jalvelin.Editor.Tests;
@@ -187,5 +188,17 @@ public class ToolDialogTests
         Assert.False(File.Exists(list));
         Assert.Empty(Directory.GetFiles(files.File("out")));
         Assert.Throws<ArgumentException>(() => BatchPatchOptimizeDialog.SaveFailureList(" ", new[] { a }));
+    }
+
+    [Fact]
+    public void ProgressCellOfARowAtZeroPercentPaints()
+    {
+        using var dialog = new BatchPatchOptimizeDialog(null);
+        using var canvas = new Bitmap(150, 24);
+        using var graphics = Graphics.FromImage(canvas);
+        var item = new ListViewItem(new[] { "a.pak", "待校验", "等待", "" });
+        var cell = new DrawListViewSubItemEventArgs(graphics, new Rectangle(0, 0, 135, 22), item, item.SubItems[3], 0, 3, null, 0);
+        typeof(BatchPatchOptimizeDialog).GetMethod("DrawSubItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(dialog, new object?[] { null, cell }); // 0% 时进度条没有可填充的宽度
     }
 }

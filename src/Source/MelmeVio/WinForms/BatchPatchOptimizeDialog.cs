@@ -306,8 +306,8 @@ internal sealed class BatchPatchOptimizeDialog : FileQueueDialog
         var frame = new Rectangle(e.Bounds.X + 7, e.Bounds.Y + 5, Math.Max(20, e.Bounds.Width - 14), Math.Max(8, e.Bounds.Height - 10));
         using (var pen = new Pen(Color.FromArgb(115, 166, 121))) e.Graphics.DrawRectangle(pen, frame);
         var fill = new Rectangle(frame.X + 1, frame.Y + 1, Math.Max(0, (frame.Width - 1) * progress / 100), Math.Max(1, frame.Height - 1));
-        using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(fill, Color.FromArgb(91, 205, 105), Color.FromArgb(39, 155, 70), System.Drawing.Drawing2D.LinearGradientMode.Vertical))
-            if (fill.Width > 0) e.Graphics.FillRectangle(brush, fill);
+        if (fill.Width > 0)
+            using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(fill, Color.FromArgb(91, 205, 105), Color.FromArgb(39, 155, 70), System.Drawing.Drawing2D.LinearGradientMode.Vertical)) e.Graphics.FillRectangle(brush, fill);
         TextRenderer.DrawText(e.Graphics, $"{progress}%", Font, frame, Color.FromArgb(25, 80, 38), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 
