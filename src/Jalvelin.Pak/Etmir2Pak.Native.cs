@@ -11,7 +11,7 @@ namespace Jalvelin.Pak;
 // 索引：每张图片一个 u32 记录偏移，0 为空位。
 // 记录头 16 字节（明文）：0 类型 u8（3/5/6/7 = 8/16/24/32 位），1 透明 u8，2 宽 i16，4 高 i16，6 X i16，8 Y i16，
 //   10 zlib 压缩 u8，11 保留，12 存储长度 u32；随后为存储数据，以 AES-128-CTR 加密
-//   （计数块 = 块号 u32、0、存储长度 u32、0），内容为 EncodeBitmap 的 DIB 像素或其 zlib 流。
+//   （CryptCounter，nonce = 存储长度），内容为 EncodeBitmap 的 DIB 像素或其 zlib 流。
 public sealed partial class Etmir2Pak
 {
     private const int NativeHeaderSize = 36, RecordHeadSize = 16, MaxImages = 10000000;
@@ -205,7 +205,7 @@ public sealed partial class Etmir2Pak
             }
             try { lock (bitmap) stored = EncodeBitmap(bitmap, BitDepth, false, out width, out height, out transparent); }
             finally { if (dispose) bitmap.Dispose(); }
-            type = BitDepth == 8 ? (byte)3 : BitDepth == 16 ? (byte)5 : BitDepth == 24 ? (byte)6 : (byte)7;
+            type = RecordType(BitDepth);
             compressed = false;
             if (image.CompressOnSave != false)
             {
@@ -220,7 +220,7 @@ public sealed partial class Etmir2Pak
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(6), image.OffsetX);
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(8), image.OffsetY);
         BinaryPrimitives.WriteInt32LittleEndian(record.AsSpan(12), stored.Length);
-        Buffer.BlockCopy(Crypt(stored, key), 0, record, RecordHeadSize, stored.Length);
+        Buffer.BlockCopy(CryptCounter(stored, key, stored.Length), 0, record, RecordHeadSize, stored.Length);
         return record;
     }
 
@@ -270,11 +270,11 @@ public sealed partial class Etmir2Pak
         image.Compression = type; image.Transparent = transparent;
         image.SetLazyBitmapLoader(() =>
         {
-            byte[] data = Crypt(source.Read(at, stored), key);
+            byte[] data = CryptCounter(source.Read(at, stored), key, stored);
             if (compressed) data = GmZlib.Decompress(data, checked(RowBytes(width, depth) * height));
             return DecodePixels(data, 0, width, height, width, height, depth, transparent, type == 6);
         });
-        image.SetPakPayloadPassthrough(() => Crypt(source.Read(at, stored), key));
+        image.SetPakPayloadPassthrough(() => CryptCounter(source.Read(at, stored), key, stored));
         image.MarkSaved(offset, stored);
         nativeRecords[image] = compressed;
     }
@@ -303,14 +303,14 @@ public sealed partial class Etmir2Pak
         return hash.Take(16).ToArray();
     }
 
-    /// <summary>AES-128-CTR：加密与解密相同，就地改写并返回 data。</summary>
-    private static byte[] Crypt(byte[] data, byte[] key)
+    /// <summary>AES-CTR（计数块：Int32 nonce、Int32 块号，其余为 0）：加密与解密相同，就地改写并返回 data。</summary>
+    internal static byte[] CryptCounter(byte[] data, byte[] key, int nonce)
     {
         var counter = new byte[(data.Length + 15) & ~15];
         for (int block = 0; block * 16 < counter.Length; block++)
         {
-            BinaryPrimitives.WriteInt32LittleEndian(counter.AsSpan(block * 16), block);
-            BinaryPrimitives.WriteInt32LittleEndian(counter.AsSpan(block * 16 + 8), data.Length);
+            BinaryPrimitives.WriteInt32LittleEndian(counter.AsSpan(block * 16), nonce);
+            BinaryPrimitives.WriteInt32LittleEndian(counter.AsSpan(block * 16 + 4), block);
         }
         byte[] stream;
         using (Aes aes = Aes.Create())
@@ -321,8 +321,6 @@ public sealed partial class Etmir2Pak
         for (int i = 0; i < data.Length; i++) data[i] ^= stream[i];
         return data;
     }
-
-    private static int RowBytes(int width, int depth) { return (width * (depth / 8) + 3) & ~3; }
 
     private static bool HasNativeMarker(byte[] prefix)
     {

@@ -35,6 +35,12 @@ public sealed partial class Etmir2Pak
         return type == 3 ? 8 : type == 4 || type == 5 ? 16 : type == 6 ? 24 : type == 7 ? 32 : fallback;
     }
 
+    /// <summary>PixelDepthFromType 的反向：8/16/24/32 位写作记录类型 3/5/6/7。</summary>
+    internal static byte RecordType(int depth) { return (byte)(depth == 8 ? 3 : depth == 16 ? 5 : depth == 24 ? 6 : 7); }
+
+    /// <summary>一行像素按 4 字节对齐后的字节数。</summary>
+    internal static int RowBytes(int width, int depth) { return (width * (depth / 8) + 3) & ~3; }
+
     internal static byte[] CompressZlib(byte[] data) { return GmZlib.Compress(data, 6); }
 
     internal static Bitmap DecodePixels(byte[] data, byte unpacked, int width, int height, int storageWidth, int storageHeight, int depth, bool transparent, bool rgb24)
@@ -85,7 +91,7 @@ public sealed partial class Etmir2Pak
             throw new InvalidDataException("图片尺寸超出支持范围。 ");
         int bytes = depth == 8 ? 1 : depth == 16 ? 2 : depth == 24 ? 3 : depth == 32 ? 4 : throw new InvalidDataException("不支持的像素位数：" + depth + "。 ");
         width = (short)bitmap.Width; height = (short)bitmap.Height;
-        int w = width, h = height, stride = (w * bytes + 3) & ~3;
+        int w = width, h = height, stride = RowBytes(w, depth);
         int[] pixels = ReadArgb(bitmap);
         bool keyed = false;
         if (!opaque) foreach (int color in pixels) if ((uint)color >> 24 < 128) { keyed = true; break; }

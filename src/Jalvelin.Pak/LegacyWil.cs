@@ -33,7 +33,7 @@ public static class LegacyWil
         path = Path.GetFullPath(path);
         string indexPath = ResourceFiles.FindSibling(path, ".wix") ?? Path.ChangeExtension(path, ".wix");
         int depth = pak.BitDepth, count = pak.Images.Count;
-        byte type = ResourceFiles.RecordType(depth);
+        byte type = Etmir2Pak.RecordType(depth);
         bool sameFormat = pak.Variant == "WIL";
         var offsets = new uint[count];
         ResourceFiles.Replace(pak, path, indexPath, offsets, (output, tempIndex) =>
@@ -67,11 +67,11 @@ public static class LegacyWil
     {
         byte[]? head = offset >= dataStart && offset <= source.Length - HeadSize ? source.Read(offset, HeadSize) : null;
         short width = head == null ? (short)0 : BitConverter.ToInt16(head, 0), height = head == null ? (short)0 : BitConverter.ToInt16(head, 2);
-        long stored = (long)ResourceFiles.Stride(width, depth) * height;
+        long stored = (long)Etmir2Pak.RowBytes(width, depth) * height;
         if (head == null || width <= 0 || height <= 0 || stored > source.Length - offset - HeadSize || stored > int.MaxValue)
             throw new InvalidDataException("WIL 第 " + index + " 张图片记录已损坏。 ");
         int size = (int)stored;
-        image.Width = width; image.Height = height; image.Compression = ResourceFiles.RecordType(depth);
+        image.Width = width; image.Height = height; image.Compression = Etmir2Pak.RecordType(depth);
         image.SetDecodedCoordinates(BitConverter.ToInt16(head, 4), BitConverter.ToInt16(head, 6));
         image.SetPakPayloadPassthrough(depth != 8 || palette == null ? () => source.Read(offset + HeadSize, size) : null);
         image.SetLazyBitmapLoader(() => Decode(source.Read(offset + HeadSize, size), width, height, depth, palette ?? Etmir2Pak.MirPalette));
@@ -82,7 +82,7 @@ public static class LegacyWil
     private static Bitmap Decode(byte[] data, int width, int height, int depth, byte[] palette)
     {
         if (depth != 8) return Etmir2Pak.DecodePixels(data, 0, width, height, width, height, depth, true, false);
-        int stride = ResourceFiles.Stride(width, 8);
+        int stride = Etmir2Pak.RowBytes(width, 8);
         var bgra = new byte[width * height * 4];
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)

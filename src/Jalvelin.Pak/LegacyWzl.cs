@@ -86,7 +86,7 @@ public static class LegacyWzl
         int length = head == null ? 0 : BitConverter.ToInt32(head, 12);
         if (type is not (3 or 4 or 5 or 7) || width <= 0 || height <= 0 || length <= 0 || length > source.Length - offset - HeadSize)
             throw new InvalidDataException("WZL 第 " + index + " 张图片记录已损坏或类型未知。 ");
-        int depth = Etmir2Pak.PixelDepthFromType(type, 16), size = ResourceFiles.Stride(width, depth) * height;
+        int depth = Etmir2Pak.PixelDepthFromType(type, 16), size = Etmir2Pak.RowBytes(width, depth) * height;
         image.Width = width; image.Height = height; image.LegacyWzlRecordType = type;
         image.SetDecodedCoordinates(BitConverter.ToInt16(head!, 8), BitConverter.ToInt16(head!, 10));
         image.SetPakPayloadPassthrough(() => source.Read(offset + HeadSize, length));

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -8,7 +7,7 @@ namespace Jalvelin.Pak;
 /// JPK 与 GOH ROM 没有公开布局，两者共用这一最简设计，只有标识与位深不同。
 /// 文件头 60 字节：8 字节 ASCII 标识、Int32 图片数、16 字节随机盐、32 字节密码校验值 SHA-256(密钥 ‖ 标识)，
 /// 密钥 = SHA-256(盐 ‖ UTF-8 密码)；随后每张图一个 UInt32 记录偏移（0 = 空图）。
-/// 每条记录整体以 AES-256-CTR 加密（计数器块：Int32 图片序号、Int32 块号，其余为 0），明文为 14 字节记录头
+/// 每条记录整体以 AES-256-CTR 加密（Etmir2Pak.CryptCounter，nonce = 图片序号），明文为 14 字节记录头
 /// （类型 5 = 16 位 RGB565 / 6 = 24 位 BGR、标志 1 = 透明 2 = zlib、宽、高、X、Y 各 Int16、Int32 数据长度）加像素数据。
 /// 密码错误时既读不到记录头也读不到像素。
 /// </summary>
@@ -23,7 +22,7 @@ internal sealed class PasswordArchive
     internal PasswordArchive(string name, string variant, string magic, int depth)
     {
         this.name = name; this.variant = variant; this.magic = Encoding.ASCII.GetBytes(magic); this.depth = depth;
-        type = ResourceFiles.RecordType(depth);
+        type = Etmir2Pak.RecordType(depth);
     }
 
     internal Etmir2Pak Create(string password)
@@ -87,7 +86,7 @@ internal sealed class PasswordArchive
                 byte[]? record = EncodeRecord(pak, pak.Images[i], i);
                 if (record == null) continue;
                 offsets[i] = ResourceFiles.NextOffset(output, record.Length, name);
-                output.Write(Crypt(key, i, record), 0, record.Length);
+                output.Write(Etmir2Pak.CryptCounter(record, key, i), 0, record.Length);
             }
             var header = new byte[HeaderSize + 4 * count];
             magic.CopyTo(header, 0);
@@ -132,13 +131,13 @@ internal sealed class PasswordArchive
     /// <summary>读取并校验一条记录头，给图片挂上懒加载与原样写回（打开与保存后共用）。</summary>
     private void Attach(PakImage image, ArchiveFileSource source, byte[] key, int index, long offset)
     {
-        byte[]? head = offset >= HeaderSize && offset <= source.Length - HeadSize ? Crypt(key, index, source.Read(offset, HeadSize)) : null;
+        byte[]? head = offset >= HeaderSize && offset <= source.Length - HeadSize ? Etmir2Pak.CryptCounter(source.Read(offset, HeadSize), key, index) : null;
         short width = head == null ? (short)0 : BitConverter.ToInt16(head, 2), height = head == null ? (short)0 : BitConverter.ToInt16(head, 4);
         if (head == null || head[0] != type || (head[1] & ~3) != 0 || width <= 0 || height <= 0 || BitConverter.ToUInt32(head, 10) > source.Length - offset - HeadSize)
             throw new InvalidDataException(name + " 第 " + index + " 张图片记录已损坏。 ");
         int length = HeadSize + BitConverter.ToInt32(head, 10);
         bool transparent = (head[1] & 1) != 0, compressed = (head[1] & 2) != 0;
-        byte[] Record() => Crypt(key, index, source.Read(offset, length));
+        byte[] Record() => Etmir2Pak.CryptCounter(source.Read(offset, length), key, index);
         image.Width = width; image.Height = height; image.Transparent = transparent;
         image.SetDecodedCoordinates(BitConverter.ToInt16(head, 6), BitConverter.ToInt16(head, 8));
         image.SetPakPayloadPassthrough(Record);
@@ -146,7 +145,7 @@ internal sealed class PasswordArchive
         {
             byte[] record = Record(), data = new byte[length - HeadSize];
             Buffer.BlockCopy(record, HeadSize, data, 0, data.Length);
-            if (compressed) data = GmZlib.Decompress(data, ResourceFiles.Stride(width, depth) * height);
+            if (compressed) data = GmZlib.Decompress(data, Etmir2Pak.RowBytes(width, depth) * height);
             return Etmir2Pak.DecodePixels(data, 0, width, height, width, height, depth, transparent, false);
         });
         image.MarkSaved(offset, length);
@@ -172,22 +171,5 @@ internal sealed class PasswordArchive
     {
         using var sha = SHA256.Create();
         return sha.ComputeHash(key.Concat(magic).ToArray());
-    }
-
-    /// <summary>AES-256-CTR，原地加密或解密一条记录（从记录开头算起）。</summary>
-    private static byte[] Crypt(byte[] key, int index, byte[] data)
-    {
-        var counters = new byte[(data.Length + 15) & ~15];
-        for (int block = 0; block * 16 < counters.Length; block++)
-        {
-            BinaryPrimitives.WriteInt32LittleEndian(counters.AsSpan(block * 16), index);
-            BinaryPrimitives.WriteInt32LittleEndian(counters.AsSpan(block * 16 + 4), block);
-        }
-        using Aes aes = Aes.Create();
-        aes.Mode = CipherMode.ECB; aes.Padding = PaddingMode.None; aes.Key = key;
-        using ICryptoTransform encryptor = aes.CreateEncryptor();
-        byte[] stream = encryptor.TransformFinalBlock(counters, 0, counters.Length);
-        for (int i = 0; i < data.Length; i++) data[i] ^= stream[i];
-        return data;
     }
 }

@@ -7,11 +7,6 @@ internal static class ResourceFiles
 {
     private const int IndexHeaderSize = 48;
 
-    /// <summary>记录类型与 Etmir2Pak.PixelDepthFromType 一致：3 = 8 位、5 = 16 位、6 = 24 位、7 = 32 位。</summary>
-    internal static byte RecordType(int depth) { return (byte)(depth == 8 ? 3 : depth == 16 ? 5 : depth == 24 ? 6 : 7); }
-
-    internal static int Stride(int width, int depth) { return (width * (depth / 8) + 3) & ~3; }
-
     /// <summary>Delphi 短字符串标题：长度字节加 ASCII 文本，补零到 44 字节。</summary>
     internal static byte[] Title(string text)
     {
