@@ -60,17 +60,6 @@ internal sealed class CreateDataDialog : Form
         if (!usesPassword) password.Text = "JalveLin";
         password.Enabled = usesPassword;
     }
-
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        if (DialogResult == DialogResult.OK && password.Enabled && string.IsNullOrEmpty(password.Text))
-        {
-            MessageBox.Show(this, "请输入文件密码。", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-            e.Cancel = true;
-            return;
-        }
-        base.OnFormClosing(e);
-    }
 }
 
 internal sealed class SingleImportDialog : Form
@@ -177,16 +166,8 @@ internal sealed class BatchImportDialog : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        if (DialogResult == DialogResult.OK && Content != BatchContent.EmptyImages)
-        {
-            if (!Directory.Exists(FolderPath))
-            {
-                MessageBox.Show(this, "请选择有效的图片文件夹。", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                e.Cancel = true;
-                return;
-            }
-            DialogPathCache.Set("BatchImport.Folder", FolderPath);
-        }
+        // 文件夹是否有效由 RunBatchImport 检查并提示。
+        if (DialogResult == DialogResult.OK && Content != BatchContent.EmptyImages) DialogPathCache.Set("BatchImport.Folder", FolderPath);
         base.OnFormClosing(e);
     }
 }
@@ -324,9 +305,10 @@ internal sealed class OneClickExportDialog : FileQueueDialog
     {
         if (DialogResult == DialogResult.OK)
         {
-            if (string.IsNullOrEmpty(OutputFolder) || Files.Items.Count == 0)
+            // 没有添加文件时 OneClickExport 导出当前文件。
+            if (string.IsNullOrEmpty(OutputFolder))
             {
-                MessageBox.Show(this, "请添加要导出的资源文件，并选择保存位置。", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "请选择保存位置。", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 e.Cancel = true;
                 return;
             }
