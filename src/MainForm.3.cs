@@ -250,7 +250,7 @@ namespace Jalvelin.Editor {
             if (!RequirePak()) return;
             using (var form = new Form()) {
                 DialogUi.Configure(form, "跳转到图片", 235, 90);
-                var number = new NumericUpDown { Minimum = 0, Maximum = Math.Max(0, pak.Images.Count - 1), Value = Math.Max(0, SelectedIndex) };
+                var number = DialogUi.Number(form, 0, 0, 0, Math.Max(0, SelectedIndex)); number.Minimum = 0; number.Maximum = Math.Max(0, pak.Images.Count - 1);
                 DialogUi.LabelBefore(form, "图片编号:", 12, 17, number, 13, 18);
                 DialogUi.Buttons(form, 40, 128, 51, "跳转");
                 if (form.ShowDialog(this) == DialogResult.OK) SelectIndex((int)number.Value);
@@ -263,7 +263,9 @@ namespace Jalvelin.Editor {
             BeginOperation(vertical ? "垂直翻转" : "水平翻转", Math.Max(1, thumbnails.SelectedIndices.Count));
             foreach (int index in thumbnails.SelectedIndices) {
                 if (pak.Images[index].Bitmap == null) continue;
-                pak.Images[index].Bitmap.RotateFlip(vertical ? RotateFlipType.RotateNoneFlipY : RotateFlipType.RotateNoneFlipX);
+                var flipped = (Bitmap)pak.Images[index].Bitmap.Clone(); // Mono 下对画过的位图直接 RotateFlip 不生效，翻转副本再放回。
+                flipped.RotateFlip(vertical ? RotateFlipType.RotateNoneFlipY : RotateFlipType.RotateNoneFlipX);
+                pak.Images[index].Bitmap = flipped;
                 done++;
                 ReportOperation(done, Math.Max(1, thumbnails.SelectedIndices.Count), "正在翻转编号 " + index);
             }

@@ -330,7 +330,8 @@ internal sealed partial class MainForm : Form
         personalSettingsButton.DropDown.MaximumSize = new Size(width, height);
         personalSettingsHost!.Size = new Size(Math.Max(1, width - 2), Math.Max(1, height - 2));
         personalSettingsPanel!.Size = personalSettingsHost.Size;
-        personalSettingsBody!.Width = Math.Max(1, personalSettingsPanel.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
+        // 展开动画期间内容保持完整宽度由下拉框裁剪：Mono 下锚定的标签在内容缩到 1 像素后不会恢复原宽度，会盖住开关。
+        if (width >= personalSettingsTargetWidth) personalSettingsBody!.Width = Math.Max(1, personalSettingsPanel.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2);
     }
 
     private static int AddSection(Control parent, string text, int y)

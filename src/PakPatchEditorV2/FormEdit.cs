@@ -411,6 +411,7 @@ internal sealed partial class MainForm
 
         quickX.Minimum = quickY.Minimum = -32768;
         quickX.Maximum = quickY.Maximum = 32767;
+        quickX.Value = quickY.Value = 1; quickX.Value = quickY.Value = 0; // 同 DialogUi.Number：Mono 下从未离开初值 0 的数字框会丢掉第一次键入的内容。
         quickX.TextAlign = quickY.TextAlign = HorizontalAlignment.Center;
         quickX.Width = quickY.Width = 55;
 
