@@ -42,10 +42,34 @@ namespace Jalvelin.Editor {
                     System.Runtime.InteropServices.Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), row, 0, row.Length);
                     for (var x = 0; x < source.Width; x++) {
                         var offset = x * 4;
-                        if (row[offset] <= 8 && row[offset + 1] <= 8 && row[offset + 2] <= 8) row[offset + 3] = 0;
+                        if (IsNearBlack(row, offset)) row[offset + 3] = 0;
                     }
                     System.Runtime.InteropServices.Marshal.Copy(row, 0, IntPtr.Add(data.Scan0, y * data.Stride), row.Length);
                 }
+            } finally { source.UnlockBits(data); }
+        }
+        private static bool IsNearBlack(byte[] pixels, int offset) { return pixels[offset] <= 8 && pixels[offset + 1] <= 8 && pixels[offset + 2] <= 8; }
+        // 仅外边缘：只去掉与图片边框相连的近黑像素，图片内部的黑色保留。
+        private static void RemoveOuterBlackPixels(Bitmap source) {
+            var rect = new Rectangle(Point.Empty, source.Size);
+            var data = source.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+            try {
+                var pixels = new byte[data.Stride * source.Height];
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                var visited = new bool[source.Width * source.Height];
+                var pending = new Stack<Point>();
+                for (var x = 0; x < source.Width; x++) { pending.Push(new Point(x, 0)); pending.Push(new Point(x, source.Height - 1)); }
+                for (var y = 0; y < source.Height; y++) { pending.Push(new Point(0, y)); pending.Push(new Point(source.Width - 1, y)); }
+                while (pending.Count > 0) {
+                    var point = pending.Pop();
+                    if (point.X < 0 || point.Y < 0 || point.X >= source.Width || point.Y >= source.Height || visited[point.Y * source.Width + point.X]) continue;
+                    visited[point.Y * source.Width + point.X] = true;
+                    var offset = point.Y * data.Stride + point.X * 4;
+                    if (!IsNearBlack(pixels, offset)) continue;
+                    pixels[offset + 3] = 0;
+                    pending.Push(new Point(point.X + 1, point.Y)); pending.Push(new Point(point.X - 1, point.Y)); pending.Push(new Point(point.X, point.Y + 1)); pending.Push(new Point(point.X, point.Y - 1));
+                }
+                System.Runtime.InteropServices.Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
             } finally { source.UnlockBits(data); }
         }
         private void OptimizeSelectedImages() {

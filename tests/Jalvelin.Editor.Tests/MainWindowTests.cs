@@ -156,6 +156,23 @@ public class MainWindowTests
         Assert.Equal(expected, actual);
     }
 
+    [Theory]
+    [InlineData("RemoveOuterBlackPixels", true)] // 仅外边缘
+    [InlineData("RemoveBlackPixels", false)]     // 全部去除
+    public void RemoveBlackKeepsAnInnerBlackDotOnlyForTheOuterEdge(string method, bool dotKept)
+    {
+        using var bitmap = new Bitmap(5, 5, PixelFormat.Format32bppArgb);
+        using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.Clear(Color.Black);
+        for (int y = 1; y < 4; y++)
+            for (int x = 1; x < 4; x++) bitmap.SetPixel(x, y, x == 2 && y == 2 ? Color.FromArgb(5, 5, 5) : Color.Red);
+        Call(method, bitmap);
+
+        Assert.Equal(0, bitmap.GetPixel(0, 0).A);
+        Assert.Equal(0, bitmap.GetPixel(4, 2).A);
+        Assert.Equal(255, bitmap.GetPixel(1, 2).A);
+        Assert.Equal(dotKept ? 255 : 0, bitmap.GetPixel(2, 2).A);
+    }
+
     [Fact]
     public void ComposePakImageStacksLaterSourcesOverEarlierOnesAtTheirOffsets()
     {

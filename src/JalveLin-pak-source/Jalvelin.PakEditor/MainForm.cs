@@ -524,7 +524,7 @@ internal sealed partial class MainForm : Form
                 }
                 else
                 {
-                    RemoveBlackPixels(image.Bitmap);
+                    if (dialog.OuterEdgeOnly) RemoveOuterBlackPixels(image.Bitmap); else RemoveBlackPixels(image.Bitmap);
                     if (dialog.Mode == ResourceOptimizeMode.RemoveBlackBorder)
                     {
                         Rectangle bounds = FindVisibleBounds(image.Bitmap);

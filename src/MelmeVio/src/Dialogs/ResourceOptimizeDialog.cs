@@ -10,10 +10,12 @@ namespace Jalvelin.Editor
     {
         private readonly RadioButton removeBlack;
         private readonly RadioButton scale;
+        private readonly ComboBox scope;
         private readonly NumericUpDown percent;
         private readonly CheckBox adjustCoordinates;
         private readonly NumericUpDown start, end;
         public ResourceOptimizeMode Mode => scale.Checked ? ResourceOptimizeMode.Scale : removeBlack.Checked ? ResourceOptimizeMode.RemoveBlackBorder : ResourceOptimizeMode.FixBlackBorder;
+        public bool OuterEdgeOnly => removeBlack.Checked && scope.SelectedIndex == 1;
         public int ScalePercent => (int)percent.Value;
         public bool AdjustCoordinates => adjustCoordinates.Checked;
         public int StartIndex => (int)start.Value;
@@ -23,7 +25,7 @@ namespace Jalvelin.Editor
             DialogUi.Configure(this,"批量优化资源",430,250);
             var resource=new GroupBox{Text="优化类型",Left=8,Top=8,Width=414,Height=126};
             removeBlack=DialogUi.Radio(resource,"去除黑边",14,25,true);
-            var scope=new ComboBox{Left=132,Top=21,Width=108,DropDownStyle=ComboBoxStyle.DropDownList};
+            scope=new ComboBox{Left=132,Top=21,Width=108,DropDownStyle=ComboBoxStyle.DropDownList};
             scope.Items.AddRange(new object[]{"全部去除","仅外边缘"});scope.SelectedIndex=0;resource.Controls.Add(scope);
             scale=DialogUi.Radio(resource,"缩放图片，比例",14,55,false);
             percent=new NumericUpDown{Left=145,Top=51,Width=74,Minimum=10,Maximum=500,Value=80,TextAlign=HorizontalAlignment.Right};resource.Controls.Add(percent);
