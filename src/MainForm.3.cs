@@ -263,7 +263,7 @@ namespace Jalvelin.Editor {
             if (pak != null) DisposeCurrentPak();
             using (var form = new BatchPasswordDialog(records, LookupPakPassword)) {
                 form.ShowDialog(this);
-                foreach (var record in form.ChangedRecords) foreach (var entry in pakFiles) if (string.Equals(Path.GetFullPath(entry.Path), Path.GetFullPath(record.FilePath), StringComparison.OrdinalIgnoreCase)) entry.Password = record.Password;
+                foreach (var record in form.ChangedRecords) { SavePakPasswordToLibrary(record.FilePath, record.Password); foreach (var entry in pakFiles) if (string.Equals(Path.GetFullPath(entry.Path), Path.GetFullPath(record.FilePath), StringComparison.OrdinalIgnoreCase)) entry.Password = record.Password; }
             }
             pakFileList.Invalidate();
             categoryPakFileList.Invalidate();
