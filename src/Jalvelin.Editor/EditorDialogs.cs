@@ -52,7 +52,7 @@ internal sealed class CreateDataDialog : Form
         bool selectable = kind == "WIL" || name is "JalveLin" or "GEE/V8/翎风" or "VVGAME" or "标准 WZL";
         object previous = depth.SelectedItem ?? "16Bit";
         depth.Items.Clear();
-        if (selectable) depth.Items.AddRange(["8Bit", "16Bit", "24Bit", "32Bit"]);
+        if (selectable) depth.Items.AddRange(name == "标准 WZL" ? ["8Bit", "16Bit"] : ["8Bit", "16Bit", "24Bit", "32Bit"]); // 标准 WZL 只有 8 位（类型 3）与 16 位（类型 5）。
         else depth.Items.Add(name == "LZ/LEG3.0" || kind == "ROM" ? "16Bit" : kind == "JPK" ? "24Bit" : name == "盛大新WZL" ? "32Bit" : "默认");
         depth.SelectedItem = selectable && depth.Items.Contains(previous) ? previous : selectable ? "16Bit" : depth.Items[0];
         depth.Enabled = selectable;
