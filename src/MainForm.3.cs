@@ -51,19 +51,19 @@ namespace Jalvelin.Editor {
         private static bool IsNearBlack(byte[] pixels, int offset) { return pixels[offset] <= 8 && pixels[offset + 1] <= 8 && pixels[offset + 2] <= 8; }
         // 仅外边缘：只去掉与图片边框相连的近黑像素，图片内部的黑色保留。
         private static void RemoveOuterBlackPixels(Bitmap source) {
-            var rect = new Rectangle(Point.Empty, source.Size);
-            var data = source.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+            int width = source.Width, height = source.Height;
+            var data = source.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             try {
-                var pixels = new byte[data.Stride * source.Height];
+                var pixels = new byte[data.Stride * height];
                 System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
-                var visited = new bool[source.Width * source.Height];
+                var visited = new bool[width * height];
                 var pending = new Stack<Point>();
-                for (var x = 0; x < source.Width; x++) { pending.Push(new Point(x, 0)); pending.Push(new Point(x, source.Height - 1)); }
-                for (var y = 0; y < source.Height; y++) { pending.Push(new Point(0, y)); pending.Push(new Point(source.Width - 1, y)); }
+                for (var x = 0; x < width; x++) { pending.Push(new Point(x, 0)); pending.Push(new Point(x, height - 1)); }
+                for (var y = 0; y < height; y++) { pending.Push(new Point(0, y)); pending.Push(new Point(width - 1, y)); }
                 while (pending.Count > 0) {
                     var point = pending.Pop();
-                    if (point.X < 0 || point.Y < 0 || point.X >= source.Width || point.Y >= source.Height || visited[point.Y * source.Width + point.X]) continue;
-                    visited[point.Y * source.Width + point.X] = true;
+                    if (point.X < 0 || point.Y < 0 || point.X >= width || point.Y >= height || visited[point.Y * width + point.X]) continue;
+                    visited[point.Y * width + point.X] = true;
                     var offset = point.Y * data.Stride + point.X * 4;
                     if (!IsNearBlack(pixels, offset)) continue;
                     pixels[offset + 3] = 0;
