@@ -19,6 +19,7 @@ internal sealed class PasswordManagerDialog : Form
     private readonly List<PasswordRecord> incomingRecords = new List<PasswordRecord>();
     private readonly List<PasswordRecord> savedRecords = new List<PasswordRecord>();
     private readonly string passwordFile;
+    private bool savedFileUnreadable;
     public IList<PasswordRecord> Records => savedRecords;
 
     public PasswordManagerDialog(string file, IEnumerable<PasswordRecord> current)
@@ -113,7 +114,8 @@ internal sealed class PasswordManagerDialog : Form
     {
         savedRecords.Clear();
         if (!File.Exists(passwordFile)) return;
-        try { foreach (PasswordRecord record in ReadPasswordFile(passwordFile)) AddOrUpdate(savedRecords, record); } catch { }
+        try { foreach (PasswordRecord record in ReadPasswordFile(passwordFile)) AddOrUpdate(savedRecords, record); }
+        catch (Exception exception) { BugLog.Write(exception, "密码管理读取密码"); savedFileUnreadable = true; MessageBox.Show(exception.Message, "读取密码失败", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 
     private static IEnumerable<PasswordRecord> ReadPasswordFile(string file)
@@ -252,6 +254,8 @@ internal sealed class PasswordManagerDialog : Form
 
     private bool PersistSaved()
     {
+        // 密码文件没能读全时，写回会用不完整的列表覆盖已保存的密码。
+        if (savedFileUnreadable) { MessageBox.Show(this, "密码文件读取失败，为免覆盖已保存的密码，本次不写入：" + passwordFile, "保存密码失败", MessageBoxButtons.OK, MessageBoxIcon.Error); return false; }
         try { PasswordTextFile.WriteAllLines(passwordFile, savedRecords.Select(record => PasswordTextFile.FormatRecord(record.FilePath, record.Password))); return true; }
         catch (Exception exception) { BugLog.Write(exception, "密码管理保存密码"); MessageBox.Show(this, exception.Message, "保存密码失败", MessageBoxButtons.OK, MessageBoxIcon.Error); return false; }
     }

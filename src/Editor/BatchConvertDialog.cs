@@ -109,16 +109,16 @@ internal sealed class BatchConvertDialog : FileQueueDialog
     protected override void AddPaths(IEnumerable<string> paths)
     {
         var candidates = new List<string>();
+        int added = 0, rejected = 0, errors = 0;
         foreach (var path in paths ?? Enumerable.Empty<string>())
         {
             if (Directory.Exists(path))
             {
                 try { candidates.AddRange(Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Where(AcceptFile)); }
-                catch { }
+                catch (Exception exception) { BugLog.Write(exception, "添加文件夹：" + path); errors++; }
             }
             else if (File.Exists(path) && AcceptFile(path)) candidates.Add(path);
         }
-        int added = 0, rejected = 0, errors = 0;
         foreach (var candidate in candidates.Select(NormalizePath).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             if (Files.Items.Cast<ListViewItem>().Any(item => string.Equals(item.Text, candidate, StringComparison.OrdinalIgnoreCase))) continue;
@@ -129,7 +129,7 @@ internal sealed class BatchConvertDialog : FileQueueDialog
             }
             catch { errors++; }
         }
-        if (Visible && candidates.Count > 0) MessageBox.Show(this, $"成功添加 {added} 个文件，失败 {rejected} 个，{errors} 个错误文件", "提示", MessageBoxButtons.OK, errors == 0 && rejected == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+        if (Visible && (candidates.Count > 0 || errors > 0)) MessageBox.Show(this, $"成功添加 {added} 个文件，失败 {rejected} 个，{errors} 个错误文件", "提示", MessageBoxButtons.OK, errors == 0 && rejected == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
     }
 
     private bool PreflightSource(string path, out string status, out Color color)
@@ -208,7 +208,7 @@ internal sealed class BatchConvertDialog : FileQueueDialog
             useNewPassword.Checked = true;
             newPassword.Text = "JalveLin";
         }
-        else if (isVvgame)
+        else if (isVvgame && sender != null) // 只在选中 VVGAME 时填入默认密码，运行状态切换时保留已输入的密码
         {
             useNewPassword.Checked = true;
             newPassword.Text = "JalveLin";
@@ -262,9 +262,9 @@ internal sealed class BatchConvertDialog : FileQueueDialog
         foreach (var item in items)
         {
             var extension = Path.GetExtension(item.Text);
-            if (!string.Equals(extension, ".pak", StringComparison.OrdinalIgnoreCase) && !string.Equals(extension, ".pdb", StringComparison.OrdinalIgnoreCase) && !string.Equals(extension, ".rom", StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(extension, ".pak", StringComparison.OrdinalIgnoreCase) && !string.Equals(extension, ".jpk", StringComparison.OrdinalIgnoreCase) && !string.Equals(extension, ".pdb", StringComparison.OrdinalIgnoreCase) && !string.Equals(extension, ".rom", StringComparison.OrdinalIgnoreCase)) continue;
             string? existing = null; try { existing = ResolvePassword(item.Text); } catch { }
-            records.Add(new PasswordRecord { FilePath = item.Text, Password = existing ?? (string.Equals(extension, ".pdb", StringComparison.OrdinalIgnoreCase) ? "JalveLin" : string.Equals(extension, ".rom", StringComparison.OrdinalIgnoreCase) ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(item.Text)) });
+            records.Add(new PasswordRecord { FilePath = item.Text, Password = existing ?? (string.Equals(extension, ".pdb", StringComparison.OrdinalIgnoreCase) ? "JalveLin" : string.Equals(extension, ".rom", StringComparison.OrdinalIgnoreCase) ? GohRom.SuggestedPassword : string.Equals(extension, ".jpk", StringComparison.OrdinalIgnoreCase) ? JpkArchive.SuggestedPassword : Etmir2Pak.SuggestedPassword(item.Text)) });
         }
         if (records.Count == 0) return;
         using var dialog = new BatchPasswordDialog(records, ResolveImportedOrConfiguredPassword);

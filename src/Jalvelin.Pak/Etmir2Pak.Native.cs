@@ -10,8 +10,8 @@ namespace Jalvelin.Pak;
 //   20 密码校验 16 字节 = SHA-256("JalveLin\0" + 密码 UTF-8) 的后 16 字节（前 16 字节为 AES 密钥）。
 // 索引：每张图片一个 u32 记录偏移，0 为空位。
 // 记录头 16 字节（明文）：0 类型 u8（3/5/6/7 = 8/16/24/32 位），1 透明 u8，2 宽 i16，4 高 i16，6 X i16，8 Y i16，
-//   10 zlib 压缩 u8，11 保留，12 存储长度 u32；随后为存储数据，以 AES-128-CTR 加密
-//   （CryptCounter，nonce = 存储长度），内容为 EncodeBitmap 的 DIB 像素或其 zlib 流。
+//   10 zlib 压缩 u8，11 nonce 方式 u8，12 存储长度 u32；随后为存储数据，以 AES-128-CTR 加密
+//   （CryptCounter，nonce = 图片序号；nonce 方式为 0 的旧记录 nonce = 存储长度），内容为 EncodeBitmap 的 DIB 像素或其 zlib 流。
 public sealed partial class Etmir2Pak
 {
     private const int NativeHeaderSize = 36, RecordHeadSize = 16, MaxImages = 10000000;
@@ -180,7 +180,7 @@ public sealed partial class Etmir2Pak
         for (int i = 0; i < count; i++)
         {
             if (offsets[i] == 0) Images[i].MarkSaved(0, 0);
-            else AttachRecord(Images[i], source, key, offsets[i], source.Read(offsets[i], RecordHeadSize));
+            else AttachRecord(Images[i], source, key, offsets[i], source.Read(offsets[i], RecordHeadSize), i);
         }
         SourcePath = path;
     }
@@ -214,13 +214,13 @@ public sealed partial class Etmir2Pak
             }
         }
         var record = new byte[RecordHeadSize + stored.Length];
-        record[0] = type; record[1] = transparent ? (byte)1 : (byte)0; record[10] = compressed ? (byte)1 : (byte)0;
+        record[0] = type; record[1] = transparent ? (byte)1 : (byte)0; record[10] = compressed ? (byte)1 : (byte)0; record[11] = 1;
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(2), width);
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(4), height);
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(6), image.OffsetX);
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(8), image.OffsetY);
         BinaryPrimitives.WriteInt32LittleEndian(record.AsSpan(12), stored.Length);
-        Buffer.BlockCopy(CryptCounter(stored, key, stored.Length), 0, record, RecordHeadSize, stored.Length);
+        Buffer.BlockCopy(CryptCounter(stored, key, index), 0, record, RecordHeadSize, stored.Length);
         return record;
     }
 
@@ -248,7 +248,7 @@ public sealed partial class Etmir2Pak
                     || head[10] == 0 && stored != (long)RowBytes(width, PixelDepthFromType(head[0], 16)) * height)
                     throw new InvalidDataException("JalveLin PAK 第 " + i + " 张图片记录无效。 ");
                 image.SetDecodedCoordinates(BinaryPrimitives.ReadInt16LittleEndian(head.AsSpan(6)), BinaryPrimitives.ReadInt16LittleEndian(head.AsSpan(8)));
-                pak.AttachRecord(image, source, key, offset, head);
+                pak.AttachRecord(image, source, key, offset, head, i);
             }
             return pak;
         }
@@ -259,22 +259,22 @@ public sealed partial class Etmir2Pak
         }
     }
 
-    private void AttachRecord(PakImage image, ArchiveFileSource source, byte[] key, long offset, byte[] head)
+    private void AttachRecord(PakImage image, ArchiveFileSource source, byte[] key, long offset, byte[] head, int index)
     {
         byte type = head[0];
         bool transparent = head[1] != 0, compressed = head[10] != 0;
         short width = BinaryPrimitives.ReadInt16LittleEndian(head.AsSpan(2)), height = BinaryPrimitives.ReadInt16LittleEndian(head.AsSpan(4));
-        int stored = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(12)), depth = PixelDepthFromType(type, 16);
+        int stored = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(12)), depth = PixelDepthFromType(type, 16), nonce = head[11] == 1 ? index : stored;
         long at = offset + RecordHeadSize;
         image.Width = image.StorageWidth = width; image.Height = image.StorageHeight = height;
         image.Compression = type; image.Transparent = transparent;
         image.SetLazyBitmapLoader(() =>
         {
-            byte[] data = CryptCounter(source.Read(at, stored), key, stored);
+            byte[] data = CryptCounter(source.Read(at, stored), key, nonce);
             if (compressed) data = GmZlib.Decompress(data, checked(RowBytes(width, depth) * height));
             return DecodePixels(data, 0, width, height, width, height, depth, transparent, type == 6);
         });
-        image.SetPakPayloadPassthrough(() => CryptCounter(source.Read(at, stored), key, stored));
+        image.SetPakPayloadPassthrough(() => CryptCounter(source.Read(at, stored), key, nonce));
         image.MarkSaved(offset, stored);
         nativeRecords[image] = compressed;
     }

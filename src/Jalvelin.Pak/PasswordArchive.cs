@@ -6,14 +6,14 @@ namespace Jalvelin.Pak;
 /// <summary>
 /// JPK 与 GOH ROM 没有公开布局，两者共用这一最简设计，只有标识与位深不同。
 /// 文件头 60 字节：8 字节 ASCII 标识、Int32 图片数、16 字节随机盐、32 字节密码校验值 SHA-256(密钥 ‖ 标识)，
-/// 密钥 = SHA-256(盐 ‖ UTF-8 密码)；随后每张图一个 UInt32 记录偏移（0 = 空图）。
+/// 密钥 = PBKDF2-HMAC-SHA256(UTF-8 密码, 盐, 100000 次)（旧文件为 SHA-256(盐 ‖ UTF-8 密码)，仍可读取）；随后每张图一个 UInt32 记录偏移（0 = 空图）。
 /// 每条记录整体以 AES-256-CTR 加密（Etmir2Pak.CryptCounter，nonce = 图片序号），明文为 14 字节记录头
 /// （类型 5 = 16 位 RGB565 / 6 = 24 位 BGR、标志 1 = 透明 2 = zlib、宽、高、X、Y 各 Int16、Int32 数据长度）加像素数据。
 /// 密码错误时既读不到记录头也读不到像素。
 /// </summary>
 internal sealed class PasswordArchive
 {
-    private const int HeaderSize = 60, HeadSize = 14;
+    private const int HeaderSize = 60, HeadSize = 14, KeyIterations = 100000;
     private readonly string name, variant;
     private readonly byte[] magic;
     private readonly int depth;
@@ -155,13 +155,20 @@ internal sealed class PasswordArchive
     {
         byte[] header = source.Length >= HeaderSize ? source.Read(0, HeaderSize) : new byte[HeaderSize];
         if (!header.Take(magic.Length).SequenceEqual(magic)) throw new InvalidDataException("不是可识别的 " + name + " 文件。 ");
-        byte[] key = DeriveKey(header.Skip(12).Take(16).ToArray(), password);
+        byte[] salt = header.Skip(12).Take(16).ToArray(), key = DeriveKey(salt, password);
+        if (!Token(key).SequenceEqual(header.Skip(28).Take(32))) key = DeriveLegacyKey(salt, password);
         if (!Token(key).SequenceEqual(header.Skip(28).Take(32))) throw new InvalidDataException(name + " 密码不正确。 ");
         count = BitConverter.ToInt32(header, 8);
         return key;
     }
 
     private static byte[] DeriveKey(byte[] salt, string password)
+    {
+        using var kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password ?? string.Empty), salt, KeyIterations, HashAlgorithmName.SHA256);
+        return kdf.GetBytes(32);
+    }
+
+    private static byte[] DeriveLegacyKey(byte[] salt, string password)
     {
         using var sha = SHA256.Create();
         return sha.ComputeHash(salt.Concat(Encoding.UTF8.GetBytes(password ?? string.Empty)).ToArray());

@@ -295,7 +295,7 @@ internal sealed class ThumbnailGrid : ScrollableControl
     {
         int scrolledX = location.X - AutoScrollPosition.X;
         int scrolledY = location.Y - AutoScrollPosition.Y;
-        if (scrolledX < 0 || scrolledY < 0) return -1;
+        if (scrolledX < 0 || scrolledY < 0 || scrolledX / CellWidth >= ColumnCount) return -1;
         int index = (scrolledY / CellHeight) * ColumnCount + (scrolledX / CellWidth);
         int count = images == null ? placeholderCount : images.Count;
         return index >= 0 && index < count ? index : -1;

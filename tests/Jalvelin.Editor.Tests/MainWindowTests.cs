@@ -121,6 +121,36 @@ public class MainWindowTests
         Assert.Equal(Full(expected), Call("GetResourceExportFolder", Full(root), Full(resource)));
     }
 
+    [Fact]
+    public void GetCommonRootFolderKeepsADriveRootAsTheCommonFolder()
+    {
+        Type entryType = typeof(MainForm).GetNestedType("PakFileEntry", BindingFlags.NonPublic)!;
+        object? Common(params string[] paths)
+        {
+            var entries = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(entryType))!;
+            foreach (string path in paths)
+            {
+                object entry = Activator.CreateInstance(entryType)!;
+                entryType.GetField("Path")!.SetValue(entry, path);
+                entries.Add(entry);
+            }
+            return Call("GetCommonRootFolder", entries);
+        }
+        string baseDir = Path.Combine(Path.GetTempPath(), "jalvelin-common"), root = Path.GetPathRoot(baseDir)!;
+        Assert.Equal(baseDir, Common(Path.Combine(baseDir, "a", "x.pak"), Path.Combine(baseDir, "b", "y.pak")));
+        Assert.Equal(root, Common(Path.Combine(root, "jalvelin-a", "x.pak"), Path.Combine(root, "jalvelin-b", "y.pak")));
+    }
+
+    [Fact]
+    public void ThumbnailClickRightOfTheLastColumnHitsNothing()
+    {
+        using var grid = new ThumbnailGrid { Size = new Size(81 * 3 + 40, 300) }; // 3 列，右侧留 40 像素空白
+        grid.SetImages(Enumerable.Range(0, 10).Select(_ => new PakImage()).ToList());
+        int HitTest(int x, int y) => (int)typeof(ThumbnailGrid).GetMethod("HitTest", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid, new object[] { new Point(x, y) })!;
+        Assert.Equal(4, HitTest(81 + 5, 81 + 5));
+        Assert.Equal(-1, HitTest(81 * 3 + 5, 5));
+    }
+
     [Theory]
     [InlineData("PNG", false)] // 透明处为 (0,0,0,0)、无不透明黑：GM 黑色透明键 PNG
     [InlineData("PNG", true)]  // 有不透明黑：普通 32 位 PNG

@@ -127,6 +127,33 @@ public class PakFormatTests
     }
 
     [Fact]
+    public void EqualSizedRecordsGetDifferentKeystreamsAndOldLengthNonceRecordsStillOpen()
+    {
+        using var files = new TestFiles();
+        string path = files.File("a.pak");
+        using (var pak = Etmir2Pak.Create(Password, 16))
+        {
+            for (int i = 0; i < 2; i++) pak.Images.Add(new PakImage { Bitmap = TestFiles.Pattern(8, 4, 0), CompressOnSave = false });
+            pak.Save(path);
+        }
+        byte[] bytes = File.ReadAllBytes(path);
+        int index = (int)BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(16));
+        int Record(int i) => (int)BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(index + 4 * i));
+        byte[] Payload(int i) => bytes.Skip(Record(i) + 16).Take(BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(Record(i) + 12))).ToArray();
+        Assert.NotEqual(Payload(0), Payload(1)); // 同样的像素、同样的长度
+
+        // 旧文件：记录头第 11 字节为 0，nonce 为存储长度
+        byte[] key;
+        using (var sha = System.Security.Cryptography.SHA256.Create()) key = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("JalveLin\0" + Password)).Take(16).ToArray();
+        byte[] old = Etmir2Pak.CryptCounter(Etmir2Pak.CryptCounter(Payload(1), key, 1), key, Payload(1).Length);
+        old.CopyTo(bytes, Record(1) + 16);
+        bytes[Record(1) + 11] = 0;
+        File.WriteAllBytes(path, bytes);
+        using var opened = Etmir2Pak.Open(path, Password);
+        AssertImage(opened.Images[1], TestFiles.Pattern(8, 4, 0), 0, 0);
+    }
+
+    [Fact]
     public void CompressOnSaveFalseStoresRawPixelsOfTheEstimatedSize()
     {
         using var files = new TestFiles();

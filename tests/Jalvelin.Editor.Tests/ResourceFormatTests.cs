@@ -50,6 +50,22 @@ public class ResourceFormatTests : IDisposable
         AssertImages(kind, opened, 300);
     }
 
+    [Fact]
+    public void KeyIsNotASingleHashAndOldSingleHashFilesStillOpen()
+    {
+        string path = Path.Combine(folder, "a.jpk"), old = Path.Combine(folder, "old.jpk");
+        using (Etmir2Pak pak = JpkArchive.Create(Password)) JpkArchive.Save(pak, path, Password);
+        byte[] header = File.ReadAllBytes(path);
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        byte[] key = sha.ComputeHash(header.Skip(12).Take(16).Concat(System.Text.Encoding.UTF8.GetBytes(Password)).ToArray()); // 旧式：一次 SHA-256(盐 ‖ 密码)
+        byte[] token = sha.ComputeHash(key.Concat(header.Take(8)).ToArray());
+        Assert.NotEqual(token, header.Skip(28).Take(32).ToArray());
+        token.CopyTo(header, 28);
+        File.WriteAllBytes(old, header);
+        Assert.True(JpkArchive.ValidatePassword(old, Password));
+        Assert.False(JpkArchive.ValidatePassword(old, "错误"));
+    }
+
     [Theory, InlineData("WIL8"), InlineData("WZL"), InlineData("JPK"), InlineData("ROM")]
     public void DamagedOrMissingIndexIsRefused(string kind)
     {

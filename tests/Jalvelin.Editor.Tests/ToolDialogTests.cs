@@ -160,6 +160,24 @@ public class ToolDialogTests
     }
 
     [Fact]
+    public void PasswordFileEntryByFileNameMatchesThePatchInAnotherFolder()
+    {
+        using var files = new TestFiles();
+        string list = files.File("pak密码.txt");
+        File.WriteAllLines(list, new[] { "b.pak=按名", "sub/c.pak=相对" });
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        object passwords = typeof(BatchPatchOptimizeDialog).GetMethod("LoadPasswordFile", flags)!.Invoke(null, new object[] { list })!;
+        string? Find(string path)
+        {
+            object?[] args = { passwords, path, null };
+            return (bool)typeof(BatchPatchOptimizeDialog).GetMethod("TryFindPassword", flags)!.Invoke(null, args)! ? (string?)args[2] : null;
+        }
+        Assert.Equal("按名", Find(Path.Combine(files.Directory, "other", "b.pak")));
+        Assert.Equal("相对", Find(Path.Combine(files.Directory, "sub", "c.pak")));
+        Assert.Null(Find(Path.Combine(files.Directory, "other", "c.pak")));
+    }
+
+    [Fact]
     public void BuildOutputDestinationNeverOverwritesTheSource()
     {
         using var files = new TestFiles();

@@ -113,9 +113,9 @@ internal sealed partial class MainForm : Form
 
     private void RunBatchImport(BatchImportDialog dialog)
     {
+        int processed = 0;
         try
         {
-            int processed = 0;
             if (dialog.Content == BatchContent.EmptyImages)
             {
                 int start = Math.Max(0, Math.Min(dialog.StartIndex, dialog.EndIndex));
@@ -204,6 +204,8 @@ internal sealed partial class MainForm : Form
         {
             BugLog.Write(exception, "批量导入图片");
             EndOperation();
+            // 出错前已导入的图片已经在补丁中：与正常完成时一样标记改动、刷新并自动保存。
+            if (processed > 0) { changed = true; RefreshThumbnails(); AutoSaveCurrent("批量导入部分完成"); }
             MessageBox.Show(this, exception.Message, "批量导入失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }

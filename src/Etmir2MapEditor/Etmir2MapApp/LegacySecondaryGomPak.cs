@@ -136,7 +136,7 @@ namespace Jalvelin.Pak
         internal static Etmir2Pak Open(string path, string password)
         {
             SecondaryDataSource source = new SecondaryDataSource(path);
-            byte[] marker = source.Read(0, HeaderOffset);
+            byte[] marker = source.Read(0, (int)Math.Min(source.Length, HeaderOffset));
             if (!IsMarker(marker))
             {
                 source.Dispose();
@@ -201,10 +201,12 @@ namespace Jalvelin.Pak
                 }
                 if (!IsSupportedFlags(flags))
                 {
+                    result.Dispose();
                     throw new InvalidDataException("第 " + i + " 个二次加密索引项无效。 ");
                 }
                 if (recordOffset > long.MaxValue || size > int.MaxValue || size < ImageHeaderSize)
                 {
+                    result.Dispose();
                     throw new InvalidDataException("第 " + i + " 个二次加密索引项无效。 ");
                 }
 
@@ -213,12 +215,14 @@ namespace Jalvelin.Pak
                 int physicalSize = (flags & EncryptedFlag) != 0 ? RoundUp16(logicalSize) : logicalSize;
                 if (recordOffset64 < 256 + HeaderOffset || recordOffset64 + physicalSize > source.Length)
                 {
+                    result.Dispose();
                     throw new InvalidDataException("第 " + i + " 个二次加密索引越过文件边界。 ");
                 }
 
                 byte[] record = LoadLogicalRecord(source, recordOffset64, logicalSize, flags, password);
                 if (record.Length < ImageHeaderSize)
                 {
+                    result.Dispose();
                     throw new InvalidDataException("第 " + i + " 张图片记录过短。 ");
                 }
 
@@ -227,6 +231,7 @@ namespace Jalvelin.Pak
                 height = BitConverter.ToInt16(record, 4);
                 if (type < 3 || type > 7 || width <= 0 || height <= 0 || width > 8192 || height > 8192)
                 {
+                    result.Dispose();
                     throw new InvalidDataException("第 " + i + " 张图片信息无效。 ");
                 }
 

@@ -73,17 +73,17 @@ namespace Jalvelin.Pak
             int zippedIndex = ReadInt32(header, 44);
             int legacyCount = ReadInt32(header, 48);
             int imageCount = count > 0 ? count : legacyCount;
-            if (imageCount < 0 || imageCount > 10000000) throw new InvalidDataException("KSF/361/APPLE PAK 图像数量无效。 ");
+            if (imageCount < 0 || imageCount > 10000000) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 图像数量无效。 "); }
             int tableBytes = zippedIndex > 0 ? zippedIndex : checked(imageCount * 4);
             long tableOffset = source.Length - tableBytes;
-            if (tableOffset < FileHeaderSize || tableBytes < 0) throw new InvalidDataException("KSF/361/APPLE PAK 索引位置无效。 ");
+            if (tableOffset < FileHeaderSize || tableBytes < 0) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 索引位置无效。 "); }
             long[] offsets = new long[imageCount];
             if (zippedIndex > 0)
             {
                 byte[] compressed = source.Read(tableOffset, zippedIndex);
                 if (encrypted) Xor(compressed, password, compressed.Length);
                 byte[] index = GmZlib.Decompress(compressed, checked((imageCount + 10) * 4));
-                if (index.Length < 40 + imageCount * 4) throw new InvalidDataException("KSF/361/APPLE PAK 解压索引长度无效。 ");
+                if (index.Length < 40 + imageCount * 4) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 解压索引长度无效。 "); }
                 for (int i = 0; i < imageCount; i++) offsets[i] = ReadUInt32(index, 40 + i * 4);
             }
             else
@@ -99,7 +99,7 @@ namespace Jalvelin.Pak
             {
                 long offset = offsets[imageIndex];
                 if (offset == 0) { pak.Images.Add(new PakImage()); continue; }
-                if (offset < FileHeaderSize || offset + ImageHeaderSize > tableOffset) throw new InvalidDataException("KSF/361/APPLE PAK 第 " + imageIndex + " 张图片偏移无效。 ");
+                if (offset < FileHeaderSize || offset + ImageHeaderSize > tableOffset) { pak.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 第 " + imageIndex + " 张图片偏移无效。 "); }
                 byte[] imageHeader = source.Read(offset, ImageHeaderSize);
                 if (encrypted) Xor(imageHeader, password, 16);
                 int storageWidth = ReadUInt16(imageHeader, 0) >> 4;
@@ -110,7 +110,7 @@ namespace Jalvelin.Pak
                 int length = ReadInt32(imageHeader, 13);
                 bool rle = imageHeader[18] != 0;
                 if (imageHeader[17] != 31 || storageWidth <= 0 || storageHeight <= 0 || storageWidth > 4096 || storageHeight > 4096 || length < 0 || offset + ImageHeaderSize + length > tableOffset)
-                    throw new InvalidDataException("KSF/361/APPLE PAK 第 " + imageIndex + " 张图片记录无效。 ");
+                    { pak.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 第 " + imageIndex + " 张图片记录无效。 "); }
                 long stableOffset = offset + ImageHeaderSize;
                 int stableLength = length; int stableWidth = storageWidth; int stableHeight = storageHeight; byte stableFormat = format; bool stableRle = rle; bool stableEncrypted = encrypted;
                 PakImage image = new PakImage { Offset = offset, StoredSize = ImageHeaderSize + length, Width = (short)storageWidth, Height = (short)storageHeight, StorageWidth = (short)storageWidth, StorageHeight = (short)storageHeight, Compression = format, LegRleCompressed = rle };
@@ -328,7 +328,7 @@ namespace Jalvelin.Pak
                 using (Graphics graphics = Graphics.FromImage(normalized))
                 {
                     graphics.CompositingMode = CompositingMode.SourceCopy;
-                    graphics.DrawImageUnscaled(source, 0, 0);
+                    graphics.DrawImage(source, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel);
                 }
                 BitmapData data = normalized.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 try

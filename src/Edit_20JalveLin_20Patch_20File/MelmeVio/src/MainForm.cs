@@ -55,18 +55,26 @@ internal sealed partial class MainForm : Form
     private static string FindCommonAncestor(string left, string right)
     {
         if (string.IsNullOrEmpty(left) || string.IsNullOrEmpty(right)) return null;
-        string leftRoot = Path.GetFullPath(left).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        string rightRoot = Path.GetFullPath(right).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string leftRoot = TrimFolder(left);
+        string rightRoot = TrimFolder(right);
         while (!string.IsNullOrEmpty(leftRoot))
         {
             if (string.Equals(leftRoot, rightRoot, StringComparison.OrdinalIgnoreCase)
-                || rightRoot.StartsWith(leftRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                || rightRoot.StartsWith(leftRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return leftRoot;
             DirectoryInfo parent = Directory.GetParent(leftRoot);
             if (parent == null) break;
-            leftRoot = parent.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            leftRoot = TrimFolder(parent.FullName);
         }
         return null;
+    }
+
+    // 去掉末尾分隔符，但驱动器根目录（"E:\"、"/"）保持原样：修剪后的 "E:" 表示该驱动器上的当前路径。
+    private static string TrimFolder(string folder)
+    {
+        string full = Path.GetFullPath(folder);
+        string root = Path.GetPathRoot(full);
+        return full.Length > root.Length ? full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : root;
     }
 
     private static bool IsResourceContainerFolder(string folder)

@@ -204,7 +204,7 @@ namespace Jalvelin.Editor
 
     internal sealed class ConvertDataDialog:Form
     {
-        private readonly RadioButton[] types=new RadioButton[4];
+        private readonly RadioButton[] types=new RadioButton[6];
         private readonly TextBox oldFile=new();
         private readonly TextBox newFile=new();
         private readonly TextBox password=new();

@@ -178,8 +178,10 @@ internal sealed class BatchPatchOptimizeDialog : FileQueueDialog
                         .Where(AcceptFile)
                         .ToArray();
                 }
-                catch
+                catch (Exception exception)
                 {
+                    BugLog.Write(exception, "添加文件夹：" + root);
+                    MessageBox.Show(this, exception.Message, "添加文件夹失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     continue;
                 }
 
@@ -656,7 +658,8 @@ internal sealed class BatchPatchOptimizeDialog : FileQueueDialog
         foreach (var line in PasswordTextFile.ReadAllLines(path))
         {
             if (!PasswordTextFile.TryParseRecord(line, out var pakPath, out var password)) continue;
-            if (!Path.IsPathRooted(pakPath)) pakPath = Path.Combine(baseDirectory, pakPath);
+            // 只写文件名的条目保持原样，由 TryFindPassword 按文件名匹配其它文件夹中的补丁。
+            if (!Path.IsPathRooted(pakPath) && !string.Equals(pakPath, Path.GetFileName(pakPath), StringComparison.Ordinal)) pakPath = Path.Combine(baseDirectory, pakPath);
             result[NormalizePasswordPath(pakPath)] = password ?? string.Empty;
         }
         return result;

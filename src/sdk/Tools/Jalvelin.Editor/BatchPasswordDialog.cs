@@ -218,10 +218,12 @@ internal sealed class BatchPasswordDialog : FileQueueDialog
                 total.Value = i + 1;
             }
             PasswordsChanged = changedPasswords.Count > 0;
-            if (createPasswordFile.Checked && changedPasswords.Count > 0) WritePasswordFiles(changedPasswords);
+            if (createPasswordFile.Checked && changedPasswords.Count > 0)
+                try { WritePasswordFiles(changedPasswords); }
+                catch (Exception exception) { BugLog.Write(exception, "批量修改密码：写入 pak密码.txt"); failures.Add("pak密码.txt：" + exception.Message); }
             string status = cancelRequested ? "已取消，成功 " + succeeded + " 个，失败 " + failed + " 个。" : "批量修改完成，成功 " + succeeded + " 个，失败 " + failed + " 个。";
             if (failures.Count > 0) status += "\r\n\r\n" + string.Join("\r\n", failures.Take(8));
-            MessageBox.Show(this, status, "批量修改密码", MessageBoxButtons.OK, failed == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            MessageBox.Show(this, status, "批量修改密码", MessageBoxButtons.OK, failures.Count == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
         }
         finally
         {
@@ -268,7 +270,7 @@ internal sealed class BatchPasswordDialog : FileQueueDialog
                 foreach (string line in PasswordTextFile.ReadAllLines(passwordFile))
                     if (PasswordTextFile.TryParseRecord(line, out string path, out string password)) existing[path] = password;
             }
-            foreach (var item in group) existing[item.Key] = item.Value;
+            foreach (var item in group) { existing.Remove(Path.GetFileName(item.Key)); existing[item.Key] = item.Value; } // 同目录文件名条目与完整路径是同一文件
             string[] lines = existing.OrderBy(item => item.Key, StringComparer.OrdinalIgnoreCase).Select(item => PasswordTextFile.FormatRecord(item.Key, item.Value)).ToArray();
             PasswordTextFile.WriteAllLines(passwordFile, lines);
         }
@@ -289,7 +291,7 @@ internal sealed class BatchPasswordDialog : FileQueueDialog
             if (!string.IsNullOrEmpty(resolved)) candidates.Add(resolved);
         }
         string extension = Path.GetExtension(path);
-        foreach (string candidate in candidates.Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (string candidate in candidates.Distinct(StringComparer.Ordinal))
         {
             if (string.Equals(extension, ".pdb", StringComparison.OrdinalIgnoreCase) ? HgePdb.ValidatePassword(path, candidate)
                 : string.Equals(extension, ".jpk", StringComparison.OrdinalIgnoreCase) ? JpkArchive.ValidatePassword(path, candidate)

@@ -73,7 +73,7 @@ internal abstract class FileQueueDialog : Form
             {
                 string[] files;
                 try { files = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories); }
-                catch { continue; }
+                catch (Exception exception) { BugLog.Write(exception, "添加文件夹：" + path); MessageBox.Show(this, exception.Message, "添加文件夹失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); continue; }
                 AddPaths(files);
                 continue;
             }
