@@ -132,7 +132,7 @@ namespace Jalvelin.Editor {
             using (var normalized = new Bitmap(source.Width, source.Height, PixelFormat.Format32bppArgb)) {
                 using (var graphics = Graphics.FromImage(normalized)) {
                     graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                    graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
+                    graphics.DrawImage(source, 0, 0, source.Width, source.Height);
                 }
                 var rect = new Rectangle(0, 0, normalized.Width, normalized.Height);
                 var data = normalized.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
@@ -227,7 +227,7 @@ namespace Jalvelin.Editor {
                     if (index >= source.Images.Count) continue;
                     var image = source.Images[index];
                     var bitmap = image.GetBitmapForRead();
-                    if (bitmap != null) graphics.DrawImage(bitmap, new Rectangle(image.OffsetX - minX, image.OffsetY - minY, bitmap.Width, bitmap.Height), 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel);
+                    if (bitmap != null) graphics.DrawImage(bitmap, image.OffsetX - minX, image.OffsetY - minY, bitmap.Width, bitmap.Height);
                 }
             }
             return new PakImage { Bitmap = result, Width = (short)width, Height = (short)height, OffsetX = ClampShort(minX), OffsetY = ClampShort(minY) };

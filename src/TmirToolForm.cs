@@ -303,7 +303,7 @@ namespace Jalvelin.Editor
 			if(source.PixelFormat!=PixelFormat.Format32bppArgb)
 			{
 				argb=new Bitmap(source.Width,source.Height,PixelFormat.Format32bppArgb);
-				using(Graphics graphics=Graphics.FromImage(argb)){graphics.CompositingMode=CompositingMode.SourceCopy;graphics.DrawImage(source,new Rectangle(0,0,source.Width,source.Height),0,0,source.Width,source.Height,GraphicsUnit.Pixel);}
+				using(Graphics graphics=Graphics.FromImage(argb)){graphics.CompositingMode=CompositingMode.SourceCopy;graphics.DrawImage(source,0,0,source.Width,source.Height);}
 				dispose=true;
 			}
 			try
@@ -403,7 +403,7 @@ namespace Jalvelin.Editor
 			if(format!=PixelFormat.Format32bppArgb && format!=PixelFormat.Format32bppPArgb)
 			{
 				argb=new Bitmap(bitmap.Width,bitmap.Height,PixelFormat.Format32bppArgb);
-				using(Graphics graphics=Graphics.FromImage(argb)) graphics.DrawImage(bitmap,new Rectangle(0,0,bitmap.Width,bitmap.Height),0,0,bitmap.Width,bitmap.Height,GraphicsUnit.Pixel);
+				using(Graphics graphics=Graphics.FromImage(argb)) graphics.DrawImage(bitmap,0,0,bitmap.Width,bitmap.Height);
 				source=argb;
 			}
 			BitmapData data=null;

@@ -284,7 +284,7 @@ namespace Jalvelin.Pak
             using (Graphics graphics = Graphics.FromImage(normalized))
             {
                 graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
+                graphics.DrawImage(source, 0, 0, source.Width, source.Height);
             }
             int stride = checked(source.Width * 2 + 3) & ~3; byte[] raw = new byte[checked(stride * source.Height)];
             BitmapData input = normalized.LockBits(new Rectangle(0, 0, normalized.Width, normalized.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);

@@ -65,7 +65,7 @@ internal static class PatchImageOptimizer
         using (var graphics = Graphics.FromImage(analysis))
         {
             graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-            graphics.DrawImage(source, new Rectangle(Point.Empty, source.Size), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
+            graphics.DrawImage(source, 0, 0, source.Width, source.Height);
         }
         var full = new Rectangle(Point.Empty, analysis.Size);
         var data = analysis.LockBits(full, ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);

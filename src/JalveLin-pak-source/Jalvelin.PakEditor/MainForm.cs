@@ -67,7 +67,7 @@ internal sealed partial class MainForm : Form
                 using (Graphics graphics = Graphics.FromImage(frame))
                 {
                     graphics.Clear(Color.Transparent);
-                    graphics.DrawImage(source, new Rectangle((width - source.Width) / 2, (height - source.Height) / 2, source.Width, source.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
+                    graphics.DrawImage(source, (width - source.Width) / 2, (height - source.Height) / 2, source.Width, source.Height);
                 }
                 frames.Add(frame);
             }
@@ -389,7 +389,7 @@ internal sealed partial class MainForm : Form
     private static void SaveTga(Bitmap source, string path)
     {
         using var argb = new Bitmap(source.Width, source.Height, PixelFormat.Format32bppArgb);
-        using (Graphics graphics = Graphics.FromImage(argb)) graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
+        using (Graphics graphics = Graphics.FromImage(argb)) graphics.DrawImage(source, 0, 0, source.Width, source.Height);
         byte[] header = new byte[18];
         header[2] = 2;
         Buffer.BlockCopy(BitConverter.GetBytes((ushort)argb.Width), 0, header, 12, 2);

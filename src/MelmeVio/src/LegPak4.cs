@@ -328,7 +328,7 @@ namespace Jalvelin.Pak
                 using (Graphics graphics = Graphics.FromImage(normalized))
                 {
                     graphics.CompositingMode = CompositingMode.SourceCopy;
-                    graphics.DrawImage(source, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel);
+                    graphics.DrawImage(source, 0, 0, width, height);
                 }
                 BitmapData data = normalized.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 try
