@@ -110,7 +110,7 @@ namespace Jalvelin.Pak
                         }
 
                         nonEmpty++;
-                        if (!IsSupportedFlags(flags) || recordOffset < 256 + 13 || recordOffset > long.MaxValue || size < ImageHeaderSize || size > int.MaxValue)
+                        if (!IsSupportedFlags(flags) || recordOffset < HeaderSize + HeaderOffset || recordOffset > long.MaxValue || size < ImageHeaderSize || size > int.MaxValue)
                         {
                             continue;
                         }
@@ -213,7 +213,7 @@ namespace Jalvelin.Pak
                 long recordOffset64 = (long)recordOffset;
                 int logicalSize = (int)size;
                 int physicalSize = (flags & EncryptedFlag) != 0 ? RoundUp16(logicalSize) : logicalSize;
-                if (recordOffset64 < 256 + HeaderOffset || recordOffset64 + physicalSize > source.Length)
+                if (recordOffset64 < HeaderSize + HeaderOffset || recordOffset64 + physicalSize > source.Length)
                 {
                     result.Dispose();
                     throw new InvalidDataException("第 " + i + " 个二次加密索引越过文件边界。 ");
