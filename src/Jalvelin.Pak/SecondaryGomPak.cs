@@ -253,9 +253,9 @@ namespace Jalvelin.Pak
 
                 image.SetLazyBitmapLoader(delegate {
                     byte[] freshRecord = LoadLogicalRecord(source, capturedOffset, capturedSize, capturedFlags, password);
-                    int imageCount = freshRecord.Length - ImageHeaderSize;
-                    byte[] imageDataBlock = new byte[imageCount];
-                    Buffer.BlockCopy(freshRecord, ImageHeaderSize, imageDataBlock, 0, imageCount);
+                    int imageDataLength = freshRecord.Length - ImageHeaderSize;
+                    byte[] imageDataBlock = new byte[imageDataLength];
+                    Buffer.BlockCopy(freshRecord, ImageHeaderSize, imageDataBlock, 0, imageDataLength);
                     int bytesPerPixel = Math.Max(1, depth / 8);
                     int strideBytes = width * bytesPerPixel;
                     int paddedStride = (strideBytes + 3) & ~3;
@@ -327,11 +327,11 @@ namespace Jalvelin.Pak
                             byte[] encoded;
                             short bitmapWidth;
                             short bitmapHeight;
-                            bool unused;
-                            bool originalV345Opaque = image.Compression >= 3 && image.Compression <= 6 && !image.Transparent;
+                            bool transparent;
+                            bool opaque = image.Compression >= 3 && image.Compression <= 6 && !image.Transparent;
                             try
                             {
-                                lock (bitmap) encoded = Etmir2Pak.EncodeBitmap(bitmap, depth, originalV345Opaque, out bitmapWidth, out bitmapHeight, out unused);
+                                lock (bitmap) encoded = Etmir2Pak.EncodeBitmap(bitmap, depth, opaque, out bitmapWidth, out bitmapHeight, out transparent);
                             }
                             finally
                             {
@@ -345,7 +345,7 @@ namespace Jalvelin.Pak
                                 image.Compression : (depth == 32 ? (byte)7 : (depth == 16 ? (byte)5 : (depth == 8 ? (byte)3 : (byte)6)));
                             byte[] record = new byte[ImageHeaderSize + encoded.Length];
                             record[0] = type;
-                            record[1] = (byte)(unused ? 1 : 0);
+                            record[1] = (byte)(transparent ? 1 : 0);
                             BitConverter.GetBytes(bitmapWidth).CopyTo(record, 2);
                             BitConverter.GetBytes(bitmapHeight).CopyTo(record, 4);
                             BitConverter.GetBytes(image.OffsetX).CopyTo(record, 6);
