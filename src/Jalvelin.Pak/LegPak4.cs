@@ -70,17 +70,17 @@ namespace Jalvelin.Pak
             if (!ValidatePassword(header, password)) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 密码不正确。 "); }
             bool encrypted = header[23] == 188;
             int count = ReadInt32(header, 24);
-            int zippedIndex = ReadInt32(header, 44);
+            int zippedIndexLength = ReadInt32(header, 44);
             int legacyCount = ReadInt32(header, 48);
             int imageCount = count > 0 ? count : legacyCount;
             if (imageCount < 0 || imageCount > 10000000) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 图像数量无效。 "); }
-            int tableBytes = zippedIndex > 0 ? zippedIndex : checked(imageCount * 4);
+            int tableBytes = zippedIndexLength > 0 ? zippedIndexLength : checked(imageCount * 4);
             long tableOffset = source.Length - tableBytes;
             if (tableOffset < FileHeaderSize || tableBytes < 0) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 索引位置无效。 "); }
             long[] offsets = new long[imageCount];
-            if (zippedIndex > 0)
+            if (zippedIndexLength > 0)
             {
-                byte[] compressed = source.Read(tableOffset, zippedIndex);
+                byte[] compressed = source.Read(tableOffset, zippedIndexLength);
                 if (encrypted) Xor(compressed, password, compressed.Length);
                 byte[] index = GmZlib.Decompress(compressed, checked((imageCount + 10) * 4));
                 if (index.Length < 40 + imageCount * 4) { source.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 解压索引长度无效。 "); }
@@ -236,7 +236,7 @@ namespace Jalvelin.Pak
                 bool rle = header[18] != 0;
                 long payloadOffset = offset + ImageHeaderSize;
                 PakImage image = pak.Images[i];
-                image.Offset = offset; image.StoredSize = 23L + length; image.StorageWidth = (short)width; image.StorageHeight = (short)height; image.Compression = format; image.LegRleCompressed = rle;
+                image.Offset = offset; image.StoredSize = (long)ImageHeaderSize + length; image.StorageWidth = (short)width; image.StorageHeight = (short)height; image.Compression = format; image.LegRleCompressed = rle;
                 image.SetPakPayloadPassthrough(delegate()
                 {
                     byte[] copy = source.Read(payloadOffset, length);
@@ -266,7 +266,7 @@ namespace Jalvelin.Pak
             int unit = format <= 2 ? 2 : 4;
             int bits = unit * 8;
             int stride = checked((width * bits + 31) / 32 * 4);
-            int rowUnits = checked(width * unit);
+            int rowBytes = checked(width * unit);
             int sourceRowBytes = stride;
             int required = checked(stride * height);
             byte[] raw;
@@ -274,11 +274,11 @@ namespace Jalvelin.Pak
             {
                 try
                 {
-                    raw = DecompressRle(payload, unit, checked(rowUnits * height));
-                    sourceRowBytes = rowUnits;
+                    raw = DecompressRle(payload, unit, checked(rowBytes * height));
+                    sourceRowBytes = rowBytes;
                     required = raw.Length;
                 }
-                catch (InvalidDataException) when (stride != rowUnits)
+                catch (InvalidDataException) when (stride != rowBytes)
                 {
                     raw = DecompressRle(payload, unit, required);
                     sourceRowBytes = stride;
