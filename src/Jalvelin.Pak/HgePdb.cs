@@ -225,10 +225,10 @@ namespace Jalvelin.Pak
                 int outStride = Math.Abs(output.Stride); byte[] row = new byte[checked(outStride * height)];
                 for (int y = 0; y < height; y++)
                 {
-                    int source = output.Stride >= 0 ? y * outStride : (height - 1 - y) * outStride;
+                    int outRow = output.Stride >= 0 ? y * outStride : (height - 1 - y) * outStride;
                     for (int x = 0; x < width; x++)
                     {
-                        int src = y * stride + x * bpp, dst = source + x * 4;
+                        int src = y * stride + x * bpp, dst = outRow + x * 4;
                         if (type == PdbFmt8Bit)
                         {
                             int index = pixels[src] * 4; row[dst] = Etmir2Pak.MirPalette[index]; row[dst + 1] = Etmir2Pak.MirPalette[index + 1];
@@ -294,10 +294,10 @@ namespace Jalvelin.Pak
                 Marshal.Copy(input.Scan0, row, 0, row.Length);
                 for (int y = 0; y < normalized.Height; y++)
                 {
-                    int source_row = input.Stride >= 0 ? y * inStride : (normalized.Height - 1 - y) * inStride;
+                    int sourceRow = input.Stride >= 0 ? y * inStride : (normalized.Height - 1 - y) * inStride;
                     for (int x = 0; x < normalized.Width; x++)
                     {
-                        int p = source_row + x * 4; byte b = row[p], g = row[p + 1], r = row[p + 2]; byte a = row[p + 3];
+                        int p = sourceRow + x * 4; byte b = row[p], g = row[p + 1], r = row[p + 2]; byte a = row[p + 3];
                         ushort value = a < 128 ? (ushort)0 : (ushort)(0x8000 | (((r * 31 + 127) / 255) << 10) | (((g * 31 + 127) / 255) << 5) | ((b * 31 + 127) / 255));
                         int offset = y * stride + x * 2; raw[offset]=(byte)value; raw[offset+1]=(byte)(value>>8);
                     }
