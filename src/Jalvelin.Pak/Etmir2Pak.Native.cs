@@ -189,11 +189,11 @@ public sealed partial class Etmir2Pak
     {
         byte type; bool transparent, compressed; short width, height; byte[]? stored;
         if (nativeRecords.TryGetValue(image, out compressed) && image.CanUsePakPayloadPassthrough
-            && PixelDepthFromType(image.Compression, 0) == BitDepth && !(compressed && image.CompressOnSave == false))
+            && PixelDepthFromType(image.RecordType, 0) == BitDepth && !(compressed && image.CompressOnSave == false))
         {
             stored = image.LoadPakPayloadPassthrough();
             if (stored == null) throw new InvalidDataException("第 " + index + " 张图片的原始数据读取失败。 ");
-            type = image.Compression; transparent = image.Transparent; width = image.StorageWidth; height = image.StorageHeight;
+            type = image.RecordType; transparent = image.Transparent; width = image.StorageWidth; height = image.StorageHeight;
         }
         else
         {
@@ -267,7 +267,7 @@ public sealed partial class Etmir2Pak
         int stored = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(12)), depth = PixelDepthFromType(type, 16), nonce = head[11] == 1 ? index : stored;
         long at = offset + RecordHeadSize;
         image.Width = image.StorageWidth = width; image.Height = image.StorageHeight = height;
-        image.Compression = type; image.Transparent = transparent;
+        image.RecordType = type; image.Transparent = transparent;
         image.SetLazyBitmapLoader(() =>
         {
             byte[] data = CryptCounter(source.Read(at, stored), key, nonce);

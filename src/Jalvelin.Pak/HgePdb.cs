@@ -99,7 +99,7 @@ namespace Jalvelin.Pak
                     var image = new PakImage
                     {
                         Offset = offset, StoredSize = length, Width = checked((short)width), Height = checked((short)height),
-                        Compression = checked((byte)Math.Min((int)type, 255)), StorageWidth = checked((short)width), StorageHeight = checked((short)height),
+                        RecordType = checked((byte)Math.Min((int)type, 255)), StorageWidth = checked((short)width), StorageHeight = checked((short)height),
                         HgeNativePayload = true, HgeRecordType = type, HgePackedWidth = packedWidth, HgePackedHeight = packedHeight,
                         HgeRecordFlags = flags, HgeAuxiliaryLength = auxiliaryLength
                     };

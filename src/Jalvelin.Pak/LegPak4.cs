@@ -113,7 +113,7 @@ namespace Jalvelin.Pak
                     { pak.Dispose(); throw new InvalidDataException("KSF/361/APPLE PAK 第 " + imageIndex + " 张图片记录无效。 "); }
                 long stableOffset = offset + ImageHeaderSize;
                 int stableLength = length; int stableWidth = storageWidth; int stableHeight = storageHeight; byte stableFormat = format; bool stableRle = rle; bool stableEncrypted = encrypted;
-                PakImage image = new PakImage { Offset = offset, StoredSize = ImageHeaderSize + length, Width = (short)storageWidth, Height = (short)storageHeight, StorageWidth = (short)storageWidth, StorageHeight = (short)storageHeight, Compression = format, LegRleCompressed = rle };
+                PakImage image = new PakImage { Offset = offset, StoredSize = ImageHeaderSize + length, Width = (short)storageWidth, Height = (short)storageHeight, StorageWidth = (short)storageWidth, StorageHeight = (short)storageHeight, RecordType = format, LegRleCompressed = rle };
                 image.SetDecodedCoordinates(offsetX, offsetY);
                 image.SetPakPayloadPassthrough(delegate()
                 {
@@ -155,7 +155,7 @@ namespace Jalvelin.Pak
                         if (image.CanUsePakPayloadPassthrough)
                         {
                             payload = image.LoadPakPayloadPassthrough();
-                            format = image.Compression;
+                            format = image.RecordType;
                             rle = image.LegRleCompressed;
                             width = image.StorageWidth > 0 ? image.StorageWidth : image.Width;
                             height = image.StorageHeight > 0 ? image.StorageHeight : image.Height;
@@ -236,7 +236,7 @@ namespace Jalvelin.Pak
                 bool rle = header[18] != 0;
                 long payloadOffset = offset + ImageHeaderSize;
                 PakImage image = pak.Images[i];
-                image.Offset = offset; image.StoredSize = (long)ImageHeaderSize + length; image.StorageWidth = (short)width; image.StorageHeight = (short)height; image.Compression = format; image.LegRleCompressed = rle;
+                image.Offset = offset; image.StoredSize = (long)ImageHeaderSize + length; image.StorageWidth = (short)width; image.StorageHeight = (short)height; image.RecordType = format; image.LegRleCompressed = rle;
                 image.SetPakPayloadPassthrough(delegate()
                 {
                     byte[] copy = source.Read(payloadOffset, length);

@@ -50,7 +50,7 @@ public static class LegacyWil
                     PakImage image = pak.Images[i];
                     if (image.IsEmpty) continue;
                     short width = image.Width, height = image.Height;
-                    byte[]? data = sameFormat && image.Compression == type && image.CanUsePakPayloadPassthrough ? image.LoadPakPayloadPassthrough() : null;
+                    byte[]? data = sameFormat && image.RecordType == type && image.CanUsePakPayloadPassthrough ? image.LoadPakPayloadPassthrough() : null;
                     data ??= ResourceFiles.EncodeImage(image, depth, i, "WIL", out width, out height, out _);
                     offsets[i] = ResourceFiles.NextOffset(output, HeadSize + data.Length, "WIL");
                     writer.Write(width); writer.Write(height); writer.Write(image.OffsetX); writer.Write(image.OffsetY);
@@ -71,7 +71,7 @@ public static class LegacyWil
         if (head == null || width <= 0 || height <= 0 || stored > source.Length - offset - HeadSize || stored > int.MaxValue)
             throw new InvalidDataException("WIL 第 " + index + " 张图片记录已损坏。 ");
         int size = (int)stored;
-        image.Width = width; image.Height = height; image.Compression = Etmir2Pak.RecordType(depth);
+        image.Width = width; image.Height = height; image.RecordType = Etmir2Pak.RecordType(depth);
         image.SetDecodedCoordinates(BitConverter.ToInt16(head, 4), BitConverter.ToInt16(head, 6));
         image.SetPakPayloadPassthrough(depth != 8 || palette == null ? () => source.Read(offset + HeadSize, size) : null);
         image.SetLazyBitmapLoader(() => Decode(source.Read(offset + HeadSize, size), width, height, depth, palette ?? Etmir2Pak.MirPalette));

@@ -22,7 +22,7 @@ public sealed class PakImage : IDisposable
     // JalveLin 会把输入端已知格式保存在内存中，让只改坐标时逐字节产出同一压缩载荷。
     internal long Offset;
     internal long StoredSize;
-    internal byte Compression;
+    internal byte RecordType;
     internal bool Transparent;
     internal short StorageWidth;
     internal short StorageHeight;

@@ -237,7 +237,7 @@ namespace Jalvelin.Pak
 
                 image.Offset = recordOffset64;
                 image.StoredSize = logicalSize;
-                image.Compression = type;
+                image.RecordType = type;
                 image.Transparent = record[1] != 0;
                 image.StorageWidth = (short)width;
                 image.StorageHeight = (short)height;
@@ -322,13 +322,13 @@ namespace Jalvelin.Pak
                                 throw new InvalidDataException("第 " + imageIndex + " 张图片解码失败，已停止保存以保护原补丁。 ", image.BitmapLoadError);
                             }
 
-                            int depth = image.Compression >= 3 && image.Compression <= 7 ?
-                                Etmir2Pak.PixelDepthFromType(image.Compression, 24) : 24;
+                            int depth = image.RecordType >= 3 && image.RecordType <= 7 ?
+                                Etmir2Pak.PixelDepthFromType(image.RecordType, 24) : 24;
                             byte[] encoded;
                             short bitmapWidth;
                             short bitmapHeight;
                             bool transparent;
-                            bool opaque = image.Compression >= 3 && image.Compression <= 6 && !image.Transparent;
+                            bool opaque = image.RecordType >= 3 && image.RecordType <= 6 && !image.Transparent;
                             try
                             {
                                 lock (bitmap) encoded = Etmir2Pak.EncodeBitmap(bitmap, depth, opaque, out bitmapWidth, out bitmapHeight, out transparent);
@@ -341,8 +341,8 @@ namespace Jalvelin.Pak
                                 }
                             }
 
-                            byte type = image.Compression >= 3 && image.Compression <= 7 ?
-                                image.Compression : (depth == 32 ? (byte)7 : (depth == 16 ? (byte)5 : (depth == 8 ? (byte)3 : (byte)6)));
+                            byte type = image.RecordType >= 3 && image.RecordType <= 7 ?
+                                image.RecordType : (depth == 32 ? (byte)7 : (depth == 16 ? (byte)5 : (depth == 8 ? (byte)3 : (byte)6)));
                             byte[] record = new byte[ImageHeaderSize + encoded.Length];
                             record[0] = type;
                             record[1] = (byte)(transparent ? 1 : 0);
@@ -583,7 +583,7 @@ namespace Jalvelin.Pak
                 image.SecondaryGomFlags = flags;
                 int width = image.StorageWidth > 0 ? image.StorageWidth : image.Width;
                 int height = image.StorageHeight > 0 ? image.StorageHeight : image.Height;
-                byte type = image.Compression;
+                byte type = image.RecordType;
                 bool transparent = image.Transparent;
                 int depth = Etmir2Pak.PixelDepthFromType(type, 24);
                 image.SetLazyBitmapLoader(delegate {
