@@ -534,8 +534,8 @@ internal sealed class BatchPatchOptimizeDialog : FileQueueDialog
             {
                 pak.SaveOptimizedGom(destination, original =>
                 {
-                    PatchImageOptimizer.Optimize(original, out var optimized);
-                    return optimized;
+                    PatchImageOptimizer.Optimize(original, out var becameEmpty);
+                    return becameEmpty;
                 }, report, cancellationRequested);
                 report(90);
             }
@@ -550,7 +550,7 @@ internal sealed class BatchPatchOptimizeDialog : FileQueueDialog
                             loop.Stop();
                             return;
                         }
-                        if (PatchImageOptimizer.Optimize(pak.Images[i], out var optimized) && optimized)
+                        if (PatchImageOptimizer.Optimize(pak.Images[i], out var becameEmpty) && becameEmpty)
                         {
                             pak.Images[i] = new PakImage();
                         }
