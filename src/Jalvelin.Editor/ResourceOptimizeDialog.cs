@@ -226,14 +226,14 @@ namespace Jalvelin.Editor
             Controls.Add(grid);
             Controls.Add(new Label{Text="旧文件:",Left=8,Top=121,AutoSize=true});
             oldFile.Left=8;oldFile.Top=139;oldFile.Width=264;Controls.Add(oldFile);
-            var b1=new Button{Text="...",Left=273,Top=138,Width=24,Height=22};b1.Click+=BrowseOld;Controls.Add(b1);
+            var browseOld=new Button{Text="...",Left=273,Top=138,Width=24,Height=22};browseOld.Click+=BrowseOld;Controls.Add(browseOld);
             Controls.Add(new Label{Text="新文件:",Left=8,Top=165,AutoSize=true});
             newFile.Left=8;newFile.Top=183;newFile.Width=264;Controls.Add(newFile);
-            var b2=new Button{Text="...",Left=273,Top=182,Width=24,Height=22};b2.Click+=BrowseNew;Controls.Add(b2);
-            var bt=new GroupBox{Text="设置密码",Left=8,Top=248,Width=289,Height=49};
+            var browseNew=new Button{Text="...",Left=273,Top=182,Width=24,Height=22};browseNew.Click+=BrowseNew;Controls.Add(browseNew);
+            var passwordGroup=new GroupBox{Text="设置密码",Left=8,Top=248,Width=289,Height=49};
             password.Text="JalveLin";
-            DialogUi.LabelBefore(bt,"密码:",8,22,password,18,8);
-            Controls.Add(bt);
+            DialogUi.LabelBefore(passwordGroup,"密码:",8,22,password,18,8);
+            Controls.Add(passwordGroup);
             DialogUi.Buttons(this,51,174,301,"转换");
         }
         private void BrowseOld(object? sender,EventArgs e)
