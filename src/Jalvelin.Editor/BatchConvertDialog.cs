@@ -173,7 +173,7 @@ internal sealed class BatchConvertDialog : FileQueueDialog
         var isPak = item == "PAK";
         var isWil = item == "WIL";
         var isWzl = item == "WZL";
-        var isPakOrJpk = isPak || item == "JPK" || item == "ROM";
+        var isPakJpkOrRom = isPak || item == "JPK" || item == "ROM";
         var values = isPak ? new[] { "JalveLin", "GEE/V8/翎风", "LZ/LEG3.0", "KSF/361/APPLE", "VVGAME" } : item == "JPK" ? new[] { "996/XUW" } : item == "ROM" ? new[] { "GOH" } : isWzl ? new[] { "标准 WZL", "盛大新三端", "盛大新WZL" } : new[] { item! };
         if (!values.SequenceEqual(variant.Items.Cast<object>().Select(Convert.ToString))) { variant.BeginUpdate(); variant.Items.Clear(); variant.Items.AddRange(values.Cast<object>().ToArray()); variant.SelectedIndex = 0; variant.EndUpdate(); }
         depth.Items.Clear();
@@ -189,9 +189,9 @@ internal sealed class BatchConvertDialog : FileQueueDialog
         useOldPassword.Checked = false;
         useOldPassword.Enabled = false;
         useNewPassword.Checked = true;
-        useNewPassword.Enabled = isPakOrJpk;
-        newPassword.Enabled = isPakOrJpk;
-        passwordFile.Enabled = isPakOrJpk;
+        useNewPassword.Enabled = isPakJpkOrRom;
+        newPassword.Enabled = isPakJpkOrRom;
+        passwordFile.Enabled = isPakJpkOrRom;
         if ((item == "JPK" || item == "PAK" || item == "ROM") && (string.IsNullOrEmpty(newPassword.Text) || newPassword.Text == JpkArchive.SuggestedPassword))
             newPassword.Text = item == "ROM" ? GohRom.SuggestedPassword : JpkArchive.NewArchivePassword;
         UpdateVariant(null, EventArgs.Empty);
