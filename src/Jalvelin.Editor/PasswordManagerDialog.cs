@@ -94,10 +94,10 @@ internal sealed class PasswordManagerDialog : Form
         grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "密码", Width = 190 });
         grid.CellEndEdit += delegate(object sender, DataGridViewCellEventArgs e)
         {
-            DataGridView value = (DataGridView)sender;
+            DataGridView editedGrid = (DataGridView)sender;
             if (e.RowIndex < 0 || e.ColumnIndex != 2) return;
-            PasswordRecord record = value.Rows[e.RowIndex].Tag as PasswordRecord;
-            if (record != null) record.Password = Convert.ToString(value.Rows[e.RowIndex].Cells[2].Value) ?? string.Empty;
+            PasswordRecord record = editedGrid.Rows[e.RowIndex].Tag as PasswordRecord;
+            if (record != null) record.Password = Convert.ToString(editedGrid.Rows[e.RowIndex].Cells[2].Value) ?? string.Empty;
         };
         return grid;
     }
