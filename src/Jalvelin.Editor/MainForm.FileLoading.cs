@@ -300,7 +300,7 @@ internal sealed partial class MainForm : Form
         if (pakContainer && NeedsPasswordPrompt(entry))
         {
             string suggestedPassword = extension == ".jpk" ? JpkArchive.SuggestedPassword :
-                extension == ".pdb" ? "JalveLin" :
+                extension == ".pdb" ? HgePdb.SuggestedPassword :
                 extension == ".rom" ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(entry.Path);
             using (PasswordDialog dialog = new PasswordDialog("请输入文件密码", suggestedPassword))
             {
@@ -510,7 +510,7 @@ internal sealed partial class MainForm : Form
 
     internal static Etmir2Pak OpenPdbWithPassword(string path, string preferredPassword, out string usedPassword)
     {
-        string password = preferredPassword ?? "JalveLin";
+        string password = preferredPassword ?? HgePdb.SuggestedPassword;
         try
         {
             Etmir2Pak opened = HgePdb.Open(path, password);

@@ -497,7 +497,7 @@ internal sealed partial class MainForm : Form
                             if (password == null)
                             {
                                 using var passwordDialog = new PasswordDialog("请输入 " + Path.GetFileName(pakPath) + " 的密码",
-                                    extension == ".jpk" ? JpkArchive.SuggestedPassword : extension == ".pdb" ? "JalveLin" : extension == ".rom" ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(pakPath));
+                                    extension == ".jpk" ? JpkArchive.SuggestedPassword : extension == ".pdb" ? HgePdb.SuggestedPassword : extension == ".rom" ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(pakPath));
                                 if (passwordDialog.ShowDialog(this) != DialogResult.OK) continue;
                                 password = passwordDialog.Password;
                                 needsPasswordPrompt = true;
