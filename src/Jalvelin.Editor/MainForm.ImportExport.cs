@@ -250,9 +250,9 @@ internal sealed partial class MainForm : Form
         var xy = Path.ChangeExtension(imagePath, ".xy");
         string directory = Path.GetDirectoryName(imagePath) ?? string.Empty;
         string stem = Path.GetFileNameWithoutExtension(imagePath);
-        var ideaTxt = Path.Combine(directory, "Placements", stem + ".txt");
-        var ideaXy = Path.Combine(directory, "Placements", stem + ".xy");
-        string? source = File.Exists(ideaTxt) ? ideaTxt : File.Exists(ideaXy) ? ideaXy : File.Exists(txt) ? txt : File.Exists(xy) ? xy : null;
+        var placementsTxt = Path.Combine(directory, "Placements", stem + ".txt");
+        var placementsXy = Path.Combine(directory, "Placements", stem + ".xy");
+        string? source = File.Exists(placementsTxt) ? placementsTxt : File.Exists(placementsXy) ? placementsXy : File.Exists(txt) ? txt : File.Exists(xy) ? xy : null;
         if (source != null) TryParseCoordinates(File.ReadAllText(source), out x, out y);
     }
 
