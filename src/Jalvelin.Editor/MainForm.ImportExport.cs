@@ -493,17 +493,17 @@ internal sealed partial class MainForm : Form
                         else
                         {
                             string? password = LookupPakPassword(pakPath);
-                            bool needsPasswordPrompt = false;
+                            bool passwordFromPrompt = false;
                             if (password == null)
                             {
                                 using var passwordDialog = new PasswordDialog("请输入 " + Path.GetFileName(pakPath) + " 的密码",
                                     extension == ".jpk" ? JpkArchive.SuggestedPassword : extension == ".pdb" ? HgePdb.SuggestedPassword : extension == ".rom" ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(pakPath));
                                 if (passwordDialog.ShowDialog(this) != DialogResult.OK) continue;
                                 password = passwordDialog.Password;
-                                needsPasswordPrompt = true;
+                                passwordFromPrompt = true;
                             }
                             sourcePak = extension == ".jpk" ? JpkArchive.Open(pakPath, password) : extension == ".pdb" ? HgePdb.Open(pakPath, password) : extension == ".rom" ? GohRom.Open(pakPath, password) : Etmir2Pak.Open(pakPath, password);
-                            if (needsPasswordPrompt)
+                            if (passwordFromPrompt)
                             {
                                 SavePakPasswordToLibrary(pakPath, password);
                             }
