@@ -246,7 +246,7 @@ internal sealed partial class MainForm : Form
         y += 29;
         settingExportDigits = AddSettingNumber(content, "导出图片文件名长度", y, 3, 10, 6);
         y += 29;
-        settingDragOpen = AddSettingSwitch(content, "使用非独占方式打开文件", y, true);
+        settingNonExclusiveOpen = AddSettingSwitch(content, "使用非独占方式打开文件", y, true);
         y += 29;
         settingHistoryCount = AddSettingNumber(content, "历史文件记录条数", y, 1, 30, 10);
         y += 29;

@@ -523,7 +523,7 @@ namespace Jalvelin.Editor
                 LoadCheck(values, "AutoGraphics", settingAutoGraphics);
                 LoadCheck(values, "ArrowKeys", settingArrowKeys);
                 LoadCheck(values, "LegacySelection", settingLegacySelection);
-                LoadCheck(values, "NonExclusive", settingDragOpen);
+                LoadCheck(values, "NonExclusive", settingNonExclusiveOpen);
                 LoadCheck(values, "LegacyEdit", settingLegacyEdit);
                 LoadNumber(values, "HistoryCount", settingHistoryCount);
                 LoadNumber(values, "ExportDigits", settingExportDigits);
@@ -609,7 +609,7 @@ namespace Jalvelin.Editor
                 lines.Add("AutoGraphics=" + (settingAutoGraphics.Checked ? "1" : "0"));
                 lines.Add("ArrowKeys=" + (settingArrowKeys.Checked ? "1" : "0"));
                 lines.Add("LegacySelection=" + (settingLegacySelection.Checked ? "1" : "0"));
-                lines.Add("NonExclusive=" + (settingDragOpen.Checked ? "1" : "0"));
+                lines.Add("NonExclusive=" + (settingNonExclusiveOpen.Checked ? "1" : "0"));
                 lines.Add("LegacyEdit=" + (settingLegacyEdit.Checked ? "1" : "0"));
                 lines.Add("HistoryCount=" + settingHistoryCount.Value.ToString());
                 lines.Add("ExportDigits=" + settingExportDigits.Value.ToString());

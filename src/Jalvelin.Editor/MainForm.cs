@@ -96,7 +96,7 @@ internal sealed partial class MainForm : Form
     private bool changingPakSelection;
     private bool changingCategorySelection;
     private ToolStripDropDownButton themeButton = null!;
-    private CheckBox settingDragOpen = new();
+    private CheckBox settingNonExclusiveOpen = new();
     private CheckBox settingAutoClassify = new();
     private CheckBox settingOccupiedPrompt = new();
     private CheckBox settingReadOnlyPrompt = new();
