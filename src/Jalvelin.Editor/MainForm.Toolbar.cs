@@ -193,13 +193,13 @@ internal sealed partial class MainForm : Form
         graphics.Clear(Color.Transparent);
         graphics.ScaleTransform(1.5f, 1.5f);
         Color iconBlue = Color.FromArgb(18, 94, 151);
-        Color recordOrange = Color.FromArgb(190, 83, 3);
-        Color deleteRed = Color.FromArgb(211, 48, 31);
-        Color closeGray = Color.FromArgb(55, 77, 94);
+        Color accentOrange = Color.FromArgb(190, 83, 3);
+        Color closeRed = Color.FromArgb(211, 48, 31);
+        Color fallbackGray = Color.FromArgb(55, 77, 94);
         using Pen pen = new(iconBlue, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
-        using Pen recordPen = new(recordOrange, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
-        using Pen deletePen = new(deleteRed, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
-        using Pen closePen = new(closeGray, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using Pen accentPen = new(accentOrange, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using Pen closePen = new(closeRed, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using Pen fallbackPen = new(fallbackGray, 2) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round };
         switch (kind)
         {
             case IconKind.New:
@@ -220,10 +220,10 @@ internal sealed partial class MainForm : Form
                 graphics.DrawLine(pen, 13, 16, 16, 16);
                 break;
             case IconKind.PasswordBatch:
-                DrawDocument(graphics, recordPen, 5, 2);
-                graphics.DrawEllipse(recordPen, 10, 7, 7, 7);
-                graphics.DrawLine(recordPen, 15, 13, 21, 19);
-                graphics.DrawLine(recordPen, 18, 16, 20, 14);
+                DrawDocument(graphics, accentPen, 5, 2);
+                graphics.DrawEllipse(accentPen, 10, 7, 7, 7);
+                graphics.DrawLine(accentPen, 15, 13, 21, 19);
+                graphics.DrawLine(accentPen, 18, 16, 20, 14);
                 break;
             case IconKind.Format:
                 graphics.DrawLine(pen, 4, 8, 22, 8);
@@ -234,29 +234,29 @@ internal sealed partial class MainForm : Form
                 graphics.DrawLine(pen, 6, 16, 10, 20);
                 break;
             case IconKind.Optimize:
-                DrawDocument(graphics, recordPen, 4, 2);
-                graphics.DrawEllipse(recordPen, 10, 8, 8, 8);
-                graphics.DrawLine(recordPen, 17, 15, 23, 21);
+                DrawDocument(graphics, accentPen, 4, 2);
+                graphics.DrawEllipse(accentPen, 10, 8, 8, 8);
+                graphics.DrawLine(accentPen, 17, 15, 23, 21);
                 break;
             case IconKind.PatchOptimize:
                 DrawDocument(graphics, pen, 2, 3);
-                DrawDocument(graphics, recordPen, 8, 1);
-                graphics.DrawLine(recordPen, 14, 17, 18, 13);
-                graphics.DrawLine(recordPen, 18, 13, 21, 16);
-                graphics.DrawLine(recordPen, 21, 16, 25, 10);
+                DrawDocument(graphics, accentPen, 8, 1);
+                graphics.DrawLine(accentPen, 14, 17, 18, 13);
+                graphics.DrawLine(accentPen, 18, 13, 21, 16);
+                graphics.DrawLine(accentPen, 21, 16, 25, 10);
                 break;
             case IconKind.Import:
             case IconKind.ImportMany:
             case IconKind.Export:
             case IconKind.ExportMany:
-                DrawTrayArrow(graphics, recordPen, kind == IconKind.Import || kind == IconKind.ImportMany);
+                DrawTrayArrow(graphics, accentPen, kind == IconKind.Import || kind == IconKind.ImportMany);
                 break;
             case IconKind.Delete:
-                graphics.DrawRectangle(recordPen, 8, 7, 12, 14);
-                graphics.DrawLine(recordPen, 6, 6, 22, 6);
-                graphics.DrawLine(recordPen, 11, 3, 17, 3);
-                graphics.DrawLine(recordPen, 12, 10, 12, 18);
-                graphics.DrawLine(recordPen, 16, 10, 16, 18);
+                graphics.DrawRectangle(accentPen, 8, 7, 12, 14);
+                graphics.DrawLine(accentPen, 6, 6, 22, 6);
+                graphics.DrawLine(accentPen, 11, 3, 17, 3);
+                graphics.DrawLine(accentPen, 12, 10, 12, 18);
+                graphics.DrawLine(accentPen, 16, 10, 16, 18);
                 break;
             case IconKind.Flip:
                 graphics.DrawLine(pen, 14, 3, 14, 21);
@@ -302,12 +302,12 @@ internal sealed partial class MainForm : Form
                 break;
             case IconKind.CloseFile:
             case IconKind.Exit:
-                DrawDocument(graphics, deletePen, 5, 2);
-                graphics.DrawLine(deletePen, 13, 12, 21, 20);
-                graphics.DrawLine(deletePen, 21, 12, 13, 20);
+                DrawDocument(graphics, closePen, 5, 2);
+                graphics.DrawLine(closePen, 13, 12, 21, 20);
+                graphics.DrawLine(closePen, 21, 12, 13, 20);
                 break;
             default:
-                graphics.DrawRectangle(closePen, 5, 4, 18, 16);
+                graphics.DrawRectangle(fallbackPen, 5, 4, 18, 16);
                 break;
         }
 
