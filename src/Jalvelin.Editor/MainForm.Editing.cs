@@ -258,7 +258,7 @@ namespace Jalvelin.Editor {
             foreach (var entry in pakFiles) {
                 var ext = Path.GetExtension(entry.Path);
                 if (!string.Equals(ext, ".pak", StringComparison.OrdinalIgnoreCase) && !string.Equals(ext, ".pdb", StringComparison.OrdinalIgnoreCase) && !string.Equals(ext, ".jpk", StringComparison.OrdinalIgnoreCase) && !string.Equals(ext, ".rom", StringComparison.OrdinalIgnoreCase)) continue;
-                records.Add(new PasswordRecord { FilePath = entry.Path, Password = entry.Password ?? LookupPakPassword(entry.Path) ?? (string.Equals(ext, ".pdb", StringComparison.OrdinalIgnoreCase) ? "JalveLin" : string.Equals(ext, ".jpk", StringComparison.OrdinalIgnoreCase) ? JpkArchive.SuggestedPassword : string.Equals(ext, ".rom", StringComparison.OrdinalIgnoreCase) ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(entry.Path)) });
+                records.Add(new PasswordRecord { FilePath = entry.Path, Password = entry.Password ?? LookupPakPassword(entry.Path) ?? (string.Equals(ext, ".pdb", StringComparison.OrdinalIgnoreCase) ? HgePdb.SuggestedPassword : string.Equals(ext, ".jpk", StringComparison.OrdinalIgnoreCase) ? JpkArchive.SuggestedPassword : string.Equals(ext, ".rom", StringComparison.OrdinalIgnoreCase) ? GohRom.SuggestedPassword : Etmir2Pak.SuggestedPassword(entry.Path)) });
             }
             if (pak != null) DisposeCurrentPak();
             using (var form = new BatchPasswordDialog(records, LookupPakPassword)) {
