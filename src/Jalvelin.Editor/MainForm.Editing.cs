@@ -312,7 +312,7 @@ namespace Jalvelin.Editor {
         private void ApplyQuickCoordinates(bool relative) {
             if (!RequirePak() || SelectedIndex < 0) return;
             var dx = (int)quickX.Value; var dy = (int)quickY.Value;
-            quickX.Value = quickY.Value = 1; quickX.Value = quickY.Value = 0; // 同 FormEdit：Mono 下读过 Value 而文字未变的数字框会丢掉下一次键入，先移开再由 ShowSelection 显示偏移。
+            quickX.Value = quickY.Value = 1; quickX.Value = quickY.Value = 0; // Mono 下读过 Value 而文字未变的数字框会丢掉下一次键入，先移开再由 ShowSelection 显示偏移。
             foreach (int index in thumbnails.SelectedIndices) { var image = pak.Images[index]; image.OffsetX = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, relative ? image.OffsetX + dx : dx)); image.OffsetY = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, relative ? image.OffsetY + dy : dy)); }
             changed = true; ShowSelection(); SetStatus(relative ? "相对坐标已应用。 " : "绝对坐标已应用。 "); AutoSaveCurrent(relative ? "相对坐标应用完成" : "绝对坐标应用完成");
         }
