@@ -177,8 +177,7 @@ internal sealed partial class MainForm : Form
         Array.Sort(files, StringComparer.OrdinalIgnoreCase);
         if (files.Length != selected.Count)
         {
-            DialogResult result = MessageBox.Show(this, "选择了 " + selected.Count + " 个位置，但选择了 " + files.Length + " 个文件。将按较少数量替换，是否继续？", "批量替换", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (result != DialogResult.Yes) return;
+            if (MessageBox.Show(this, "选择了 " + selected.Count + " 个位置，但选择了 " + files.Length + " 个文件。将按较少数量替换，是否继续？", "批量替换", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         }
         int count = Math.Min(files.Length, selected.Count);
         int replaced = 0;
