@@ -290,8 +290,8 @@ internal sealed partial class MainForm : Form
     {
         if (personalSettingsButton?.DropDown is null || !personalSettingsButton.DropDown.Visible) return;
         int closedRight = GetClosedNavigationScreenRight();
-        int toolbarRight = personalSettingsButton.DropDown.Bounds.Left;
-        int menuWidth = closedRight - toolbarRight;
+        int dropDownLeft = personalSettingsButton.DropDown.Bounds.Left;
+        int menuWidth = closedRight - dropDownLeft;
         int menuHeight = Math.Max(240, workspace.Panel1.ClientSize.Height - personalBar.Height - 2);
         if (menuWidth >= 190) personalSettingsTargetWidth = menuWidth;
         personalSettingsTargetHeight = menuHeight;
